@@ -1,0 +1,39 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Jalronor.Sdk.Ui.Components.Editor;
+
+using Microsoft.AspNetCore.Components;
+
+internal sealed record CodeEditorHint
+{
+    public required int Line {
+        get;
+        init;
+    }
+
+    public required string Text {
+        get;
+        init;
+    }
+
+    public static CodeEditorHint[] Of(IEnumerable<CodeHint> hints, string separator)
+    {
+        return hints.GroupBy(hint => hint.Line).Select(line => new CodeEditorHint
+        {
+            Line = line.Key,
+            Text = string.Join(separator, line.Select(hint => hint.Text)),
+        }).ToArray();
+    }
+
+    public static CodeEditorHint[] Of(IEnumerable<CodeHint> hints, string separator, int mostWhole)
+    {
+        var all = Of(hints, separator);
+
+        // Up to mostWhole lines keep first-appearance order; only more get sorted.
+        if (all.Length <= mostWhole) {
+            return all;
+        }
+
+        return all.OrderBy(hint => hint.Line).ToArray();
+    }
+}
