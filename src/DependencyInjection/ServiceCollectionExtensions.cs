@@ -34,6 +34,9 @@ public static class ServiceCollectionExtensions
 		UiBuilder.Add(services, EmbeddedIcons.OfTheKit);
 		configure?.Invoke(new UiBuilder(services));
 
+		// The components and the assists read their words through IStringLocalizer<T>; AddLocalization
+		// registers with TryAdd too, so an application's own localization stays.
+		services.AddLocalization();
 		// Registered after configure, so anything the callback registered through the builder's
 		// collection takes precedence.
 		services.TryAddSingleton<IIconSet, IconSet>();

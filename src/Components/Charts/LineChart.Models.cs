@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Jalronor.Sdk.Ui.Primitives.Buttons;
 using Jalronor.Sdk.Ui.Primitives.Feedback;
 using Microsoft.AspNetCore.Components;
 
@@ -24,22 +23,6 @@ internal sealed record LineChartExtendedSeries
     /// Values, one per sparkline point.
     /// </summary>
     public required IReadOnlyList<double> Values { get; init; }
-}
-
-/// <summary>
-/// Row in the guide for a named series.
-/// </summary>
-internal sealed record LineChartGuideEntry
-{
-    /// <summary>
-    /// Visible series name (e.g. <c>ETH 3060</c>, <c>USD 1.02</c>).
-    /// </summary>
-    public required string Name { get; init; }
-
-    /// <summary>
-    /// Visible current value or like summary.
-    /// </summary>
-    public required string Value { get; init; }
 }
 
 /// <summary>

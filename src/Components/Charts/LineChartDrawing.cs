@@ -226,15 +226,6 @@ internal sealed record LineChartDrawnMark {
     public required string Role { get; init; }
 }
 
-/// <remarks>A point mark inside the range; the share is its horizontal fraction, computed the same way
-/// the timeline lanes compute theirs.</remarks>
-internal sealed record LineChartInstant {
-    public required string Key { get; init; }
-    public required string Label { get; init; }
-    public required double Share { get; init; }
-    public required string Tone { get; init; }
-}
-
 /// <remarks>One guide line with a finite value: its name and its raw value.</remarks>
 internal sealed record LineChartDrawnGuide {
     public required string Name { get; init; }

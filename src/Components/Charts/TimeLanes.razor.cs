@@ -332,6 +332,18 @@ public sealed partial class TimeLanes : ComponentBase, IAsyncDisposable
         StateHasChanged();
     }
 
+    /// <summary>Drops the rest under way and the tip that is up, if any.</summary>
+    /// <returns><see langword="true"/> if a tip was up, so the lanes are to be drawn again.</returns>
+    private bool Unpoint()
+    {
+        _resting?.Cancel();
+        _resting?.Dispose();
+        _resting = null;
+        var tipped = _tipped is not null;
+        _tipped = null;
+        return tipped;
+    }
+
     private Task ClickAsync(string key)
     {
         Unpoint();

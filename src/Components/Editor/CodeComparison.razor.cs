@@ -1,4 +1,3 @@
-using Jalronor.Sdk.Ui.Components.Debug;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;

@@ -457,6 +457,12 @@ public sealed partial class CodeEditor : ComponentBase, IAsyncDisposable
 		return await ModuleReadings.ReadAsync(_module, identifier, ModuleJsonContext.Default.SearchMatches, arguments)
 			?? SearchMatches.None;
 	}
+	/// <summary> Calls the window, unless it is gone. </summary>
+	private Task CallAsync(string identifier, params object?[] arguments) =>
+		_module is { } module ? module.InvokeVoidAsync(identifier, arguments).AsTask() : Task.CompletedTask;
+	/// <summary> Sends the changes of a write, which the window applies only if it still holds the text they were worked out against; answers whether it did not, so the whole text is to be sent. </summary>
+	private async Task<bool> WriteChangesAsync(Written written) =>
+		_module is { } module && await module.InvokeAsync<bool>("write", _host, written.Changes, written.Told);
 	/// <summary> Starts working out the problems when they have changed. </summary>
 	private void WorkOutProblems()
 	{

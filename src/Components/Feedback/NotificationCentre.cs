@@ -91,7 +91,7 @@ public partial class NotificationCentre(TimeProvider time, ILogger? log = null) 
             // Any running timer is stopped first. Showing a collapsed success again restarts its
             // full five seconds, and replacing a success with another kind removes its countdown.
             StopTime(shown.Key);
-            if (shown is { Kind: Notification.Success, Expanded: false })
+            if (shown is { Kind: NotificationKind.Success, Expanded: false })
             {
                 StartTime(shown.Key);
             }
@@ -141,7 +141,7 @@ public partial class NotificationCentre(TimeProvider time, ILogger? log = null) 
 
             StopTime(key);
             // Collapsing restarts the full lifetime rather than resuming the time left.
-            if (_items[index] is { Kind: Notification.Success, Expanded: false })
+            if (_items[index] is { Kind: NotificationKind.Success, Expanded: false })
             {
                 StartTime(key);
             }

@@ -5,7 +5,6 @@ using Jalronor.Sdk.Ui.Components.Editor;
 using Jalronor.Sdk.Ui.Components.Feedback;
 using Jalronor.Sdk.Ui.Components.Overlays;
 using Jalronor.Sdk.Ui.Components.Tables;
-using Jalronor.Sdk.Ui.Components.Tables.Rendering;
 using Jalronor.Sdk.Ui.Primitives.Actions;
 using Jalronor.Sdk.Ui.Primitives.Feedback;
 using Jalronor.Sdk.Ui.Primitives.Inputs;

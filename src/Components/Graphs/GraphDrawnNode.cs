@@ -10,7 +10,7 @@ internal sealed record GraphDrawnNode
 
     public required string Label { get; init; }
 
-    public required string Caption { get; init; }
+    public required string? Caption { get; init; }
 
     /// <summary>One of the <c>--*</c> text variables, for the node and its caption.</summary>
     public required string Tone { get; init; }

@@ -15,7 +15,7 @@ internal sealed class InMemoryDialogSizes : IDialogSizes
     /// </summary>
     private readonly ConcurrentDictionary<string, DialogSize> _sizes = new(StringComparer.Ordinal);
 
-    public ValueTask<DialogSize> ReadAsync(string key, CancellationToken cancellationToken = default)
+    public ValueTask<DialogSize?> ReadAsync(string key, CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(key);
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Jalronor.Sdk.Ui.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;

@@ -73,6 +73,9 @@ public sealed class TableRows<TItem> : IReadOnlyList<TItem>
     /// </summary>
     public Func<TItem, string> Key { get; }
 
+    /// <summary>No rows at all.</summary>
+    public static TableRows<TItem> Empty { get; } = new([], _ => string.Empty);
+
     /// <param name="items">The rows, in the order they are on screen; copied as they stand.</param>
     /// <param name="key">The key each one is known by, read once.</param>
     /// <exception cref="ArgumentException">Two of the <c>items</c> have one key.</exception>

@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
-using Jalronor.Sdk.Ui.Composition;
+using Jalronor.Sdk.Ui.Components.Regions;
 using Jalronor.Sdk.Ui.Primitives.Feedback;
 using Jalronor.Sdk.Ui.Primitives.Icons;
 using Jalronor.Sdk.Ui.Primitives.Inputs;

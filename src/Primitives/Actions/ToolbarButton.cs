@@ -37,6 +37,9 @@ public sealed partial class ToolbarButton : ComponentBase, IHandleEvent
 	/// <summary>Whether the button opens something, so that the arrow of the kit tells of it.</summary>
 	[Parameter] public bool Dropdown { get; set; }
 
+	/// <summary>Whether the button draws the arrow of one that opens something.</summary>
+	private bool HasArrow => Dropdown;
+
 	/// <summary>A short mark drawn beside the glyph of the button, spoken by its own text.</summary>
 	[Parameter] public string? Mark { get; set; }
 

@@ -68,11 +68,11 @@ public sealed class TextField : ComponentBase, IAsyncDisposable
 
     ElementReference _layer, _hintBox;
     DotNetObjectReference<TextField>? _self;
-    SpacedAsk<MarkedText>? _marksAsked;
+    SpacedAsk<FieldMarks>? _marksAsked;
     TextMarks? _askedBy;
     string? _askedText;
-    MarkedText? _marked;
-    MarkedText? _carried;
+    FieldMarks? _marked;
+    FieldMarks? _carried;
     bool _marking;
     string? _followedLayer;
     bool _watched, _drawnOnce;
@@ -181,7 +181,7 @@ public sealed class TextField : ComponentBase, IAsyncDisposable
     /// The reading drawn for <see cref="Value"/>: the one laid for it, or else the last
     /// laid one carried onto the text typed since, until an ask lays it again.
     /// </summary>
-    MarkedText Drawn
+    FieldMarks Drawn
     {
         get
         {
@@ -192,7 +192,7 @@ public sealed class TextField : ComponentBase, IAsyncDisposable
             // The carried reading is rebuilt only when the text moved on, so repeated renders of
             // the same text reuse one object instead of carrying the marks again on each call.
             if (_carried is not { } carried || !string.Equals(carried.Text, text, StringComparison.Ordinal))
-                _carried = _marked is { } earlier ? earlier.CarriedTo(text) : MarkedText.Plain(text);
+                _carried = _marked is { } earlier ? earlier.CarriedTo(text) : FieldMarks.Plain(text);
             return _carried;
         }
     }
@@ -480,15 +480,15 @@ public sealed class TextField : ComponentBase, IAsyncDisposable
 
         // Typing goes through the spacer at the marks' interval so each keystroke does not start a
         // find; a parameter change asks at once.
-        if (typed) _marksAsked.Ask(cancellation => MarkedText.FindAsync(marks, text, cancellation));
-        else _ = _marksAsked.NowAsync(cancellation => MarkedText.FindAsync(marks, text, cancellation));
+        if (typed) _marksAsked.Ask(cancellation => FieldMarks.FindAsync(marks, text, cancellation));
+        else _ = _marksAsked.NowAsync(cancellation => FieldMarks.FindAsync(marks, text, cancellation));
     }
 
     /// <summary>
     /// Keeps what an ask laid, as long as it still matches <see cref="Value"/>; otherwise
     /// the carried reading stays drawn until the next ask.
     /// </summary>
-    Task TakeTheMarks(MarkedText found)
+    Task TakeTheMarks(FieldMarks found)
     {
         // A reading found for text typed over since is dropped; the carried reading stays until
         // the ask for the current text lands.

@@ -1,4 +1,3 @@
-using Jalronor.Sdk.Ui.Localization;
 using Jalronor.Sdk.Ui.Primitives.Icons;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;

@@ -1,4 +1,3 @@
-using Jalronor.Sdk.Ui.Localization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;

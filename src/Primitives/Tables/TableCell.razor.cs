@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
-using Jalronor.Sdk.Ui.Localization;
 using Jalronor.Sdk.Ui.Primitives.Icons;
 
 namespace Jalronor.Sdk.Ui.Primitives.Tables;
@@ -43,6 +42,9 @@ public sealed partial class TableCell : ComponentBase
 	/// </summary>
 	[Parameter]
 	public EventCallback<int> OnResize { get; set; }
+
+	/// <summary>Whether the cell has a grip: it has a width and someone to tell the new one.</summary>
+	private bool Resizable => Width is not null && OnResize.HasDelegate;
 
 	[Parameter]
 	public string? Title { get; set; }

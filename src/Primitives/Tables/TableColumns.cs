@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Jalronor.Sdk.Ui.Primitives.Menus;
 
 namespace Jalronor.Sdk.Ui.Primitives.Tables;
 

@@ -1,13 +1,13 @@
 namespace Jalronor.Sdk.Ui.Primitives.Inputs;
 
 // A field's text with the marks found in it and the pieces it is cut into for showing them.
-internal sealed record MarkedText
+internal sealed record FieldMarks
 {
 	public required string Text { get; init; }
 	public required IReadOnlyList<TextMark> Marks { get; init; }
 	public required IReadOnlyList<MarkedPiece> Pieces { get; init; }
 
-	public static MarkedText Plain(string text) => new()
+	public static FieldMarks Plain(string text) => new()
 	{
 		Text = text,
 		Marks = [],
@@ -16,7 +16,7 @@ internal sealed record MarkedText
 
 	// The same marks carried onto an edited text: those wholly before the change are kept, those
 	// wholly after it are moved by the change in length, and those it touches are dropped.
-	public MarkedText CarriedTo(string text)
+	public FieldMarks CarriedTo(string text)
 	{
 		ReadOnlySpan<char> from = Text.AsSpan();
 		ReadOnlySpan<char> to = text.AsSpan();
@@ -48,14 +48,14 @@ internal sealed record MarkedText
 			}
 		}
 
-		return new MarkedText { Text = text, Marks = carried, Pieces = MarkedPiece.Of(text, carried) };
+		return new FieldMarks { Text = text, Marks = carried, Pieces = MarkedPiece.Of(text, carried) };
 	}
 
 	// Finds the marks in a text on the thread pool, so whatever rendering is going on is not held up.
-	public static Task<MarkedText> FindAsync(TextMarks marks, string text, CancellationToken cancellationToken) =>
+	public static Task<FieldMarks> FindAsync(TextMarks marks, string text, CancellationToken cancellationToken) =>
 		Task.Run(async () =>
 		{
 			IReadOnlyList<TextMark> found = await marks.InAsync(text, cancellationToken).ConfigureAwait(false);
-			return new MarkedText { Text = text, Marks = found, Pieces = MarkedPiece.Of(text, found) };
+			return new FieldMarks { Text = text, Marks = found, Pieces = MarkedPiece.Of(text, found) };
 		}, cancellationToken);
 }
