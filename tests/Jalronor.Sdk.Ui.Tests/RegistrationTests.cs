@@ -6,7 +6,7 @@ using Microsoft.Extensions.Localization;
 
 namespace Jalronor.Sdk.Ui.Tests;
 
-public class RegistrationTests
+public class RegistrationTests : KitTest
 {
     [Fact]
     public async Task EveryServiceAddUiAndAddNotificationsRegisterResolves()
@@ -29,11 +29,7 @@ public class RegistrationTests
     [Fact]
     public void AComponentOfTheKitGetsItsServices()
     {
-        using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        context.Services.AddUi().AddNotifications();
-
-        var banner = context.Render<Banner>(parameters => parameters
+        var banner = Render<Banner>(parameters => parameters
             .Add(banner => banner.Kind, BannerKind.Info)
             .Add(banner => banner.Text, "Saved")
             .Add(banner => banner.OnClose, () => { }));
