@@ -26,7 +26,7 @@ namespace Jalronor.Sdk.Ui.Components.Charts;
 /// </summary>
 public sealed partial class TimeLanes : ComponentBase, IAsyncDisposable
 {
-    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Charts/TimeLanes.razor.js";
+    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Charts/TimeLanes.js";
     private const float TheRowHeight = 24f;
     private const double TheLastLabel = 0.92;
     private const double TheEndOfTheAxis = 0.99;

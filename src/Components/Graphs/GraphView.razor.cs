@@ -13,7 +13,7 @@ public sealed class GraphView : ComponentBase, IAsyncDisposable
     /// <summary>
     /// The path the script module is imported from, served from the library's static content.
     /// </summary>
-    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Graphs/GraphView.razor.js";
+    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Graphs/GraphView.js";
 
     /// <summary>Distinguishes this instance's options from every other's in the one document all instances share.</summary>
     private readonly string _prefix = "graph-" + Guid.NewGuid().ToString("N");
