@@ -25,7 +25,7 @@ namespace Jalronor.Sdk.Ui.Primitives.Inputs;
 /// </para>
 /// <para>
 /// <see cref="Multiline"/> holds the text across several lines, the box growing up to
-/// <see cref="MostLines"/> rows. The script of <c>TextField.razor.js</c> breaks the line on
+/// <see cref="MostLines"/> rows. The script of <c>TextField.js</c> breaks the line on
 /// Cmd+Shift+Enter.
 /// </para>
 /// </remarks>
@@ -39,7 +39,7 @@ public sealed partial class SearchField : ComponentBase, IAsyncDisposable
 
     private static readonly KeyShortcut LineBreakKey = new KeyShortcut { Key = "Enter", Command = true, Shift = true };
 
-    private readonly ScriptModule _module = new ScriptModule { Path = "./_content/Jalronor.Sdk.Ui/Primitives/Inputs/TextField.razor.js" };
+    private readonly ScriptModule _module = new ScriptModule { Path = "./_content/Jalronor.Sdk.Ui/Primitives/Inputs/TextField.js" };
 
     private ElementReference _input;
     private ElementReference _newLine;

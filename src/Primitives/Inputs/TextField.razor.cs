@@ -60,7 +60,7 @@ namespace Jalronor.Sdk.Ui.Primitives.Inputs;
 /// of Type Password paints none.</param>
 public sealed class TextField : ComponentBase, IAsyncDisposable
 {
-    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Primitives/Inputs/TextField.razor.js";
+    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Primitives/Inputs/TextField.js";
     internal static readonly TimeSpan TheRest = TimeSpan.FromMilliseconds(400);
     internal static readonly TimeSpan TheGrace = TimeSpan.FromMilliseconds(300);
     const string Scope = "b-1adit92vh8";
