@@ -20,7 +20,7 @@ namespace Jalronor.Sdk.Ui.Primitives.Inputs;
 public sealed class Checkbox : ComponentBase, IAsyncDisposable
 {
     /* Location of the module this component imports. */
-    const string TheModule = "./_content/Jalronor.Sdk.Ui/Primitives/Inputs/Checkbox.razor.js";
+    const string TheModule = "./_content/Jalronor.Sdk.Ui/Primitives/Inputs/Checkbox.js";
 
     /// <summary>
     /// The scope attribute that the component's scoped styles match on.
