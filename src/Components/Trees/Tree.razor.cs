@@ -15,7 +15,7 @@ namespace Jalronor.Sdk.Ui.Components.Trees;
 
 public sealed class Tree : ComponentBase, IAsyncDisposable
 {
-    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Trees/Tree.razor.js";
+    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Trees/Tree.js";
 
     internal const int Margin = 8;
 
@@ -34,9 +34,9 @@ public sealed class Tree : ComponentBase, IAsyncDisposable
 
     readonly string _generated = "tree-" + Interlocked.Increment(ref _trees);
 
-    readonly ObservedState<string> _cursor;
+    readonly ObservedState<string> _cursor = new(null!);
 
-    readonly ScriptModule _module;
+    readonly ScriptModule _module = new() { Path = TheModule };
 
     ElementReference _tree;
 
@@ -147,7 +147,7 @@ public sealed class Tree : ComponentBase, IAsyncDisposable
     public EventCallback<TreeVisible> OnVisible { get; set; }
 
     [Parameter]
-    public TimeSpan VisibleInterval { get; set; }
+    public TimeSpan VisibleInterval { get; set; } = DefaultVisibleInterval;
 
     [Parameter]
     public EventCallback<int> OnRowsDrawn { get; set; }
