@@ -23,6 +23,7 @@ public class ShellTests : KitTest
     public async Task AToolbarMenuOnTheHeaderOpensItsMenuBesideItAndReportsTheChoice()
     {
         var chosen = new List<string>();
+        var dropdown = JSInterop.SetupModule("./_content/Jalronor.Sdk.Ui/Primitives/Inputs/Dropdown.razor.js");
         var header = Render<MainToolbar>(p => p.Add(m => m.ChildContent, (RenderFragment)(b =>
         {
             b.OpenComponent<ToolbarMenu>(0);
@@ -43,7 +44,7 @@ public class ShellTests : KitTest
         await header.InvokeAsync(() => popup.OnClose.InvokeAsync());
         Assert.Equal(["k"], chosen);
         Assert.Empty(header.FindComponents<Popup>());
-        JSInterop.VerifyInvoke("keep");
+        dropdown.VerifyInvoke("keep");
     }
 
     [Fact]
