@@ -6,7 +6,7 @@ const rows = new WeakMap();
 const controls = 'button, a[href], input:not([type=hidden]), select, textarea';
 
 // What a popup, a tooltip or a dialog opened from a control of the row holds is not the row's.
-const aside = '[role=menu], [role=listbox], [role=dialog], [role=tooltip], [popover]';
+const aside = '[role=menu], [role=listbox], [role=dialog], [role=tooltip], [popover], .popup-panel';
 
 const keys = {
     horizontal: { ArrowLeft: -1, ArrowRight: 1 },
