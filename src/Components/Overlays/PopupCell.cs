@@ -32,7 +32,7 @@ public sealed record PopupLine : PopupCell
     /// <summary>The stretch of <see cref="Label"/> that matches what was typed.</summary>
     public Range? Match { get; init; }
 
-    /// <summary>A value written at the end of the line.</summary>
+    /// <summary>The value the line stands for, carried as its <c>data-value</c>, as an option of a dropdown carries its own.</summary>
     public string? Value { get; init; }
 
     /// <summary>The cells of the line's submenu.</summary>
