@@ -24,7 +24,7 @@ public sealed class SortableHeader : ComponentBase, IAsyncDisposable
 	[Inject]
 	private IJSRuntime Script { get; set; } = default!;
 
-	private const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Tables/SortableHeader.razor.js";
+	private const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Tables/SortableHeader.js";
 
 	/// <summary>
 	/// Which column this is — what the sorting is told about when the

@@ -19,7 +19,7 @@ internal sealed partial class ColumnGrip : ComponentBase, IAsyncDisposable
 	/// <summary>
 	/// The grip loads the cell's script module, not one of its own.
 	/// </summary>
-	const string TheModule = "./_content/Jalronor.Sdk.Ui/Primitives/Tables/TableCell.razor.js";
+	const string TheModule = "./_content/Jalronor.Sdk.Ui/Primitives/Tables/TableCell.js";
 
 	[Parameter, EditorRequired]
 	public required int Width { get; set; }
