@@ -726,7 +726,8 @@ public sealed partial class DataTable<TItem> : ComponentBase, IAsyncDisposable
 
     /// <param name="drawn">The columns to draw, each of which writes its cell.</param>
     /// <param name="places">Where each of them is among all the columns, which its cell is drawn at.</param>
-    private static RenderFragment<TItem> CellsOf(IReadOnlyList<DataColumn> drawn, int[] places)
+    /// <param name="first">The column index of the first of them, cascaded to the cells while only the columns in view are drawn.</param>
+    private static RenderFragment<TItem> CellsOf(IReadOnlyList<DataColumn> drawn, int[] places, int? first = null)
     {
         RenderFragment<TItem>[] cells = new RenderFragment<TItem>[drawn.Count];
         for (int index = 0; index < cells.Length; index++)
@@ -742,7 +743,17 @@ public sealed partial class DataTable<TItem> : ComponentBase, IAsyncDisposable
             {
                 // The sequence number is the column's place among all columns, so hiding or
                 // scrolling columns does not shift the sequence of those still drawn.
-                builder.AddContent(places[index], cells[index](item));
+                if (first is not { } column)
+                {
+                    builder.AddContent(places[index], cells[index](item));
+                    continue;
+                }
+
+                builder.OpenComponent<CascadingValue<int>>(places[index]);
+                builder.AddComponentParameter(1, nameof(CascadingValue<>.Name), TableCell.PlaceOfTheColumn);
+                builder.AddComponentParameter(2, nameof(CascadingValue<>.Value), column + index);
+                builder.AddComponentParameter(3, nameof(CascadingValue<>.ChildContent), cells[index](item));
+                builder.CloseComponent();
             }
         };
     }
@@ -969,7 +980,7 @@ public sealed partial class DataTable<TItem> : ComponentBase, IAsyncDisposable
             _drawn = drawn;
             // Places are sliced to the drawn band, so each cell keeps its sequence number among
             // all columns.
-            _cells = CellsOf(drawn, _places[first..(first + drawn.Length)]);
+            _cells = CellsOf(drawn, _places[first..(first + drawn.Length)], first + 1 + BoxColumns);
         }
 
         if (changed || widthsChanged)
