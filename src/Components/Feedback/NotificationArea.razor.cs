@@ -39,7 +39,9 @@ public sealed partial class NotificationArea : ComponentBase, IDisposable
         ReferenceEqualityComparer.Instance);
     private readonly HashSet<string> _others = new(StringComparer.Ordinal);
 
-    private IReadOnlyList<NotificationItem> _before = [];
+    // Null until the first parameters, so those are never taken for the ones already read: the
+    // defaults of Before and After are the same empty instance.
+    private IReadOnlyList<NotificationItem>? _before;
     private IReadOnlyList<NotificationItem> _after = [];
     private bool _set;
     private bool _aboveStatusBar;
