@@ -23,7 +23,7 @@ namespace Jalronor.Sdk.Ui.Components.Feedback;
 public sealed class NotificationStack : ComponentBase, IAsyncDisposable
 {
     /// <summary>The module asked about the window, the clamp, and focus.</summary>
-    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Feedback/NotificationStack.razor.js";
+    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Feedback/NotificationStack.js";
 
     /// <summary>How many are drawn at once, the rest wait behind the band.</summary>
     private const int TheMostShown = 3;

@@ -23,7 +23,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
 {
     // The distance a keystroke takes the dialog across and down.
     public const int Step = 16;
-    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Overlays/Dialog.razor.js";
+    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Overlays/Dialog.js";
 
     internal static readonly TimeSpan TheFrame = TimeSpan.FromMilliseconds(16); // a frame of 60Hz, the step the browser draws things at
     internal static readonly TimeSpan TheWaitForTheSize = TimeSpan.FromMilliseconds(100); // how long the dialog stays hidden waiting for a kept size before it is shown anyway

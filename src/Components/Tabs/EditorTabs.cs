@@ -17,7 +17,7 @@ namespace Jalronor.Sdk.Ui.Components.Tabs
   /// lines.
   public sealed class EditorTabs : Microsoft.AspNetCore.Components.ComponentBase, System.IAsyncDisposable
   {
-    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Tabs/EditorTabs.razor.js";
+    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Tabs/EditorTabs.js";
     private const string CloseLine = "close";
     private const string CloseOthersLine = "close-others";
     private const string CloseToTheRightLine = "close-to-the-right";
@@ -145,6 +145,14 @@ namespace Jalronor.Sdk.Ui.Components.Tabs
 
     [Microsoft.AspNetCore.Components.Inject]
     private Microsoft.Extensions.Localization.IStringLocalizer<EditorTabs> Text { get; set; }
+
+    public EditorTabs()
+    {
+      // Invariant, so the generated id never follows the page's culture; each bar its own, so two
+      // groups of a split editor never share a tab id.
+      _generated = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"editor-tabs-{System.Threading.Interlocked.Increment(ref _rows)}");
+      _module = new ScriptModule { Path = TheModule };
+    }
 
     private string TheId => string.IsNullOrEmpty(Id) ? _generated : Id;
 

@@ -53,7 +53,7 @@ public sealed record HeaderTabItem
 /// </summary>
 public sealed class HeaderTabs : ComponentBase, IAsyncDisposable
 {
-    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Tabs/HeaderTabs.razor.js";
+    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Tabs/HeaderTabs.js";
 
     /// <summary>
     /// Shared by every instance in the process and only ever incremented, so each strip's generated
