@@ -42,7 +42,7 @@ public sealed class SpacedAsk<T>(
         // The timer's ring is moved onto the screen's thread and runs only if no newer question
         // came since.
         _waiting = clock.CreateTimer(
-            _ => _ = onTheScreen(() => asked == _asked ? RunAsync(ask, asked) : Task.CompletedTask),
+            _ => _ = onTheScreen(() => asked == _asked ? Run(ask, asked) : Task.CompletedTask),
             null,
             Interval,
             Timeout.InfiniteTimeSpan);
