@@ -1,15 +1,10 @@
 using Jalronor.Sdk.Ui.Primitives.Actions;
 using Jalronor.Sdk.Ui.Primitives.Feedback;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Jalronor.Sdk.Ui.Tests.Primitives;
 
-public class ActionsTests : KitTest
+public class ActionsTests : HandClockTest
 {
-    private readonly HandClock _clock = new();
-
-    public ActionsTests() => Services.AddSingleton<TimeProvider>(_clock);
-
     [Fact]
     public void AButtonRunsItsCommand()
     {

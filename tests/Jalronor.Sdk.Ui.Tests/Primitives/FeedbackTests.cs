@@ -1,18 +1,13 @@
 using Jalronor.Sdk.Ui.Primitives.Feedback;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Jalronor.Sdk.Ui.Tests.Primitives;
 
-public class FeedbackTests : KitTest
+public class FeedbackTests : HandClockTest
 {
     /// <summary>How long the pointer rests before a tooltip shows.</summary>
     private static readonly TimeSpan TheMoment = TimeSpan.FromMilliseconds(500);
-
-    private readonly HandClock _clock = new();
-
-    public FeedbackTests() => Services.AddSingleton<TimeProvider>(_clock);
 
     private IRenderedComponent<Tooltip> Around(string text, RenderFragment<TooltipTarget> target, TooltipPlacement placement = default)
         => Render<Tooltip>(p => p.Add(t => t.Text, text).Add(t => t.Placement, placement).Add(t => t.ChildContent, target));

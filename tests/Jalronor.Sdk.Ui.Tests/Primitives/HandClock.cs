@@ -1,4 +1,14 @@
+using Microsoft.Extensions.DependencyInjection;
+
 namespace Jalronor.Sdk.Ui.Tests.Primitives;
+
+/// <summary>A test of the kit whose components wait on a clock moved by hand.</summary>
+public abstract class HandClockTest : KitTest
+{
+    private protected readonly HandClock _clock = new();
+
+    protected HandClockTest() => Services.AddSingleton<TimeProvider>(_clock);
+}
 
 /// <summary>A clock moved by hand: its time stands until <see cref="Pass"/>, which rings the timers then due.</summary>
 internal sealed class HandClock : TimeProvider

@@ -2,16 +2,11 @@ using Jalronor.Sdk.Ui.Primitives.Actions;
 using Jalronor.Sdk.Ui.Primitives.Feedback;
 using Jalronor.Sdk.Ui.Primitives.Navigation;
 using Microsoft.AspNetCore.Components.Web;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Jalronor.Sdk.Ui.Tests.Primitives;
 
-public class NavigationTests : KitTest
+public class NavigationTests : HandClockTest
 {
-    private readonly HandClock _clock = new();
-
-    public NavigationTests() => Services.AddSingleton<TimeProvider>(_clock);
-
     [Fact]
     public void AHeaderButtonIsAGlyphNamedByItsTooltip()
     {
