@@ -10,7 +10,7 @@ namespace Jalronor.Sdk.Ui.Components.Editor;
 /// <summary> A code editor over a script editor in the page, kept in step with its text. </summary>
 public sealed partial class CodeEditor : ComponentBase, IAsyncDisposable
 {
-	internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Editor/CodeEditor.razor.js";
+	internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Editor/CodeEditor.js";
 	private const int MostTold = 256;
 	internal const int MostSentAtOnce = 65536;
 	internal const int MostDrawnAtOnce = 512;
