@@ -27,7 +27,7 @@ namespace Jalronor.Sdk.Ui.Components.Terminals;
 /// </remarks>
 public sealed class Terminal : ComponentBase, IAsyncDisposable
 {
-    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Terminals/Terminal.razor.js";
+    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Terminals/Terminal.js";
 
     /// <summary>
     /// How much scrolled-off output each one keeps, fixed and not a parameter: a buffer that grew
