@@ -431,6 +431,7 @@ public sealed class CodeEditorPane : ComponentBase, IDisposable
         // Captured into locals here so the work on the pool reads the flags and services as they
         // were when asked, not as they are when it runs.
         var json = JsonAssists;
+        var hinted = ValueHints;
         var inspections = Inspections!;
         var values = Values!;
 
@@ -442,7 +443,7 @@ public sealed class CodeEditorPane : ComponentBase, IDisposable
             {
                 Text = text,
                 Inspected = json ? inspections.Of(text) : [],
-                Values = values.Index(text)
+                Values = hinted ? values.Index(text) : new ValueHintIndex([])
             },
             cancellation);
     }
