@@ -12,7 +12,7 @@ namespace Jalronor.Sdk.Ui.Components.Forms;
 /// <summary>Finds text: a typed query, the options, and the stepping laid out inline rather than offered by a dialog.</summary>
 public sealed class InlineSearch : ComponentBase, IAsyncDisposable
 {
-    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Forms/InlineSearch.razor.js";
+    internal const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Forms/InlineSearch.js";
     private static readonly KeyShortcut[] PreviousKeys =
     [
         new() { Key = "Enter", Shift = true },
