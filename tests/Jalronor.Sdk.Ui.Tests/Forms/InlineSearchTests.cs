@@ -93,4 +93,17 @@ public class InlineSearchTests : KitTest
 
         Assert.Equal(["replace", "replace all", "exclude True", "undo", "replace", "replacing False"], _heard);
     }
+
+    [Fact]
+    public void TheFilterToggleIsOfferedOnlyWhenItsChangeIsListenedTo()
+    {
+        Assert.Equal(2, Search().FindAll(".inline-search-steps button").Count);
+
+        var cut = Search(parameters => parameters.Add(search => search.Filtered, true).Add(search => search.FilteredChanged, on => _heard.Add("filtered " + on)));
+        var filter = cut.Find(".inline-search-steps button[aria-label=Filter]");
+        Assert.Equal("true", filter.GetAttribute("aria-pressed"));
+        filter.Click();
+
+        Assert.Equal(["filtered False"], _heard);
+    }
 }
