@@ -7,7 +7,7 @@ namespace Jalronor.Sdk.Ui.Components.Forms;
 /// <summary>Arranges fields into one column whose labels share a width.</summary>
 public sealed class FieldGroup : ComponentBase, IAsyncDisposable
 {
-    private const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Forms/FieldGroup.razor.js";
+    private const string TheModule = "./_content/Jalronor.Sdk.Ui/Components/Forms/FieldGroup.js";
 
     /// <summary>The group's own element, the reference given to the layout script.</summary>
     private ElementReference _root;
