@@ -11,8 +11,8 @@ public sealed record KeyValueRow
     /// <summary>The pair's name.</summary>
     public required string Name { get; init; }
 
-    /// <summary>The pair's value.</summary>
-    public required string Value { get; init; }
+    /// <summary>The pair's value; <see langword="null"/> where a table takes null values.</summary>
+    public required string? Value { get; init; }
 
     /// <summary>Whether the pair is on.</summary>
     public required bool Enabled { get; init; }
