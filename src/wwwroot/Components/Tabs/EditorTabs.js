@@ -52,14 +52,8 @@ export function keep(list, keyboard) {
     list.querySelector("[role=tab][aria-selected=true]")?.scrollIntoView({ block: "nearest", inline: "nearest" });
 }
 
-/** Focuses the tab with the id, and brings it into view. */
-export function focus(list, id) {
-    const tab = list && document.getElementById(id);
-    if (!tab || !list.contains(tab)) return;
-
-    tab.focus({ preventScroll: true });
-    tab.scrollIntoView({ block: "nearest", inline: "nearest" });
-}
+// A tab is focused as a header's tab is.
+export { focus } from "./HeaderTabs.js";
 
 /** Undoes keep. */
 export function release(list) {
