@@ -126,10 +126,10 @@ public class DialogTests : KitTest
         Assert.Equal("true", group.Find(".dialog-group-toggle").GetAttribute("aria-expanded"));
     }
 
-    private (IRenderedComponent<NameDialog> Dialog, ManualClock Clock, List<string> Asked) Named(
+    private (IRenderedComponent<NameDialog> Dialog, HandClock Clock, List<string> Asked) Named(
         Action<ComponentParameterCollectionBuilder<NameDialog>> more)
     {
-        var clock = new ManualClock();
+        var clock = new HandClock();
         Services.AddSingleton<TimeProvider>(clock);
         var asked = new List<string>();
         var dialog = Render<NameDialog>(parameters =>
@@ -163,9 +163,9 @@ public class DialogTests : KitTest
 
         await WriteAsync(dialog, "a");
         await WriteAsync(dialog, "a b");
-        clock.Advance(TimeSpan.FromMilliseconds(299));
+        clock.Pass(TimeSpan.FromMilliseconds(299));
         Assert.Equal(["untitled"], asked);
-        clock.Advance(TimeSpan.FromMilliseconds(1));
+        clock.Pass(TimeSpan.FromMilliseconds(1));
         dialog.WaitForAssertion(() => Assert.Equal("No spaces", dialog.FindComponent<TextField>().Instance.Error));
         Assert.Equal(["untitled", "a b"], asked);
         Assert.True(Submit(dialog).Disabled);

@@ -19,7 +19,7 @@ public class NotificationTests : KitTest
     [Fact]
     public void TheCentreKeysAnItemAndReplacesARepeatedKeyInPlace()
     {
-        using var centre = new NotificationCentre(new ManualClock());
+        using var centre = new NotificationCentre(new HandClock());
         var told = 0;
         centre.Changed += () => told++;
 
@@ -40,26 +40,26 @@ public class NotificationTests : KitTest
     [Fact]
     public void ASuccessGoesAfterFiveSecondsUnlessExpanded()
     {
-        var clock = new ManualClock();
+        var clock = new HandClock();
         using var centre = new NotificationCentre(clock);
         centre.Show(Item("done", NotificationKind.Success));
         centre.Show(Item("kept", NotificationKind.Success));
         centre.Show(Item("error", NotificationKind.Error));
         centre.Expand("kept", true);
 
-        clock.Advance(TimeSpan.FromSeconds(4.9));
+        clock.Pass(TimeSpan.FromSeconds(4.9));
         Assert.Equal(3, centre.Items.Count);
-        clock.Advance(TimeSpan.FromSeconds(0.1));
+        clock.Pass(TimeSpan.FromSeconds(0.1));
         Assert.Equal(["kept", "error"], centre.Items.Select(item => item.Key));
 
-        clock.Advance(TimeSpan.FromMinutes(1));
+        clock.Pass(TimeSpan.FromMinutes(1));
         Assert.True(centre.Items[0].Expanded);
 
         // Collapsed again, it has its whole five seconds once more.
         centre.Expand("kept", false);
-        clock.Advance(TimeSpan.FromSeconds(4.9));
+        clock.Pass(TimeSpan.FromSeconds(4.9));
         Assert.Equal(2, centre.Items.Count);
-        clock.Advance(TimeSpan.FromSeconds(0.1));
+        clock.Pass(TimeSpan.FromSeconds(0.1));
         Assert.Equal(["error"], centre.Items.Select(item => item.Key));
     }
 

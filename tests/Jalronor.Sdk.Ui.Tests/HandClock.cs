@@ -1,6 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 
-namespace Jalronor.Sdk.Ui.Tests.Primitives;
+namespace Jalronor.Sdk.Ui.Tests;
 
 /// <summary>A test of the kit whose components wait on a clock moved by hand.</summary>
 public abstract class HandClockTest : KitTest
