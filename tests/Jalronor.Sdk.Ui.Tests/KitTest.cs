@@ -5,6 +5,9 @@ namespace Jalronor.Sdk.Ui.Tests;
 /// <summary>A bUnit context with the kit's services, as a host registers them, and the scripts answered loosely.</summary>
 public abstract class KitTest : BunitContext, IAsyncLifetime
 {
+    // A loaded machine can take longer than bUnit's one second to reach what a test waits for.
+    static KitTest() => DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+
     protected KitTest()
     {
         JSInterop.Mode = JSRuntimeMode.Loose;

@@ -79,8 +79,9 @@ public class CodeEditorPaneTests : KitTest
         await cut.InvokeAsync(() => cut.FindComponent<InlineSearch>().Instance.OnNext.InvokeAsync());
         Assert.Equal("2/4", cut.Find(".inline-search-count").TextContent);
 
-        cut.Find(".inline-search-expand button").Click();
-        cut.FindAll(".inline-search-replace-actions button")[1].Click();
+        // Awaited, as the pane's own timers may hold its dispatcher when a click arrives.
+        await cut.Find(".inline-search-expand button").ClickAsync(new());
+        await cut.FindAll(".inline-search-replace-actions button")[1].ClickAsync(new());
         Assert.Equal("4 replaced", cut.Find(".inline-search-count").TextContent);
         Assert.NotEmpty(cut.FindAll(".inline-search-undo"));
 

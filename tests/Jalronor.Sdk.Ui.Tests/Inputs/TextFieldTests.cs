@@ -160,14 +160,14 @@ public class TextFieldTests : KitTest
     }
 
     [Fact]
-    public void MarksFollowTheTextTypedBeforeThemUntilTheyAreFoundAgain()
+    public async Task MarksFollowTheTextTypedBeforeThemUntilTheyAreFoundAgain()
     {
         var slow = Dollars() with { Interval = TimeSpan.FromMinutes(1) };
         var field = Render<TextField>(p => p.Add(f => f.Label, "Expression").Add(f => f.Value, "a $x b $y").Add(f => f.Marks, slow));
         field.WaitForAssertion(() => Assert.Equal(4, Layer(field).Length));
 
         // Typing over the first mark drops it; the second moves with the text.
-        field.Find("input").Input("a $zz b $y");
+        await field.Find("input").InputAsync(new ChangeEventArgs { Value = "a $zz b $y" });
 
         Assert.Equal(["a $zz b ", "[0:$y:text-mark text-mark-unknown]"], Layer(field));
     }

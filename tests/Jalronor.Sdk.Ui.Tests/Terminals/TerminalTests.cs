@@ -77,9 +77,10 @@ public class TerminalTests : KitTest
         Render<Terminal>(parameters => parameters.Add(terminal => terminal.Feed, feed).Add(terminal => terminal.Label, "Shell"));
         await Eventually(() => Assert.Single(module.Invocations["mount"]));
 
+        // The write comes only once the terminal reads the feed, so the wait is asked after it.
         feed.Append(new byte[TerminalFeed.Backlog]);
-        var room = feed.WaitForRoomAsync(CancellationToken.None);
         await Eventually(() => Assert.Single(module.Invocations["write"]));
+        var room = feed.WaitForRoomAsync(CancellationToken.None);
         Assert.False(room.IsCompleted);
 
         written.SetVoidResult();
@@ -95,7 +96,9 @@ public class TerminalTests : KitTest
         var cut = Render<Terminal>(parameters => parameters.Add(terminal => terminal.Feed, feed).Add(terminal => terminal.Label, "Shell"));
         await Eventually(() => Assert.Single(module.Invocations["mount"]));
         feed.Append(new byte[TerminalFeed.Backlog]);
+        await Eventually(() => Assert.Single(module.Invocations["write"]));
         var room = feed.WaitForRoomAsync(CancellationToken.None);
+        Assert.False(room.IsCompleted);
 
         await cut.Instance.DisposeAsync();
 
