@@ -157,7 +157,7 @@ public class CodeEditorTests : KitTest
         await Eventually(() => Assert.Equal(["Errors: 1", "Warnings: 1"],
             cut.FindAll(".inspection-widget-count").Select(count => count.GetAttribute("title"))));
 
-        cut.FindAll(".code-editor-inspections button")[1].Click();
+        await cut.FindAll(".code-editor-inspections button")[1].ClickAsync(new());
         Assert.Single(_module.Invocations["nextProblem"]);
     }
 
