@@ -180,6 +180,9 @@ public sealed class Terminal : ComponentBase, IAsyncDisposable
             // Bumping this makes a write already in flight notice the change after its await. It
             // then starts over against the new feed instead of storing the old offsets.
             _feeds++;
+            // The window is cleared before the new feed is read, so this reaches the page before
+            // any write of the new feed's bytes.
+            _ = _module.InvokeVoidAsync("reset", _host).AsTask();
             Listen(Feed);
             _ = WriteAsync();
         }

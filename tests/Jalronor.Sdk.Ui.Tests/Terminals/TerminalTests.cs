@@ -35,6 +35,26 @@ public class TerminalTests : KitTest
     }
 
     [Fact]
+    public async Task ANewFeedClearsTheWindowBeforeItsBytesAreWritten()
+    {
+        var module = JSInterop.SetupModule(Module);
+        // What the script is asked, in the order it is asked.
+        var drawn = new List<string>();
+        module.SetupVoid("write", call => { drawn.Add(Encoding.UTF8.GetString((byte[])call.Arguments[1]!)); return true; }).SetVoidResult();
+        module.SetupVoid("reset", _ => { drawn.Add("reset"); return true; }).SetVoidResult();
+        var old = new TerminalFeed();
+        old.Append("old"u8.ToArray());
+        var cut = Render<Terminal>(parameters => parameters.Add(terminal => terminal.Feed, old).Add(terminal => terminal.Label, "Shell"));
+        await Eventually(() => Assert.Single(module.Invocations["write"]));
+
+        var next = new TerminalFeed();
+        next.Append("new"u8.ToArray());
+        cut.Render(parameters => parameters.Add(terminal => terminal.Feed, next));
+
+        await Eventually(() => Assert.Equal(["old", "reset", "new"], drawn));
+    }
+
+    [Fact]
     public void TheFeedKeepsAtMostItsCapacityDroppingTheOldestButNeverTheNewest()
     {
         var feed = new TerminalFeed();

@@ -38,6 +38,12 @@ export function write(host, bytes) {
 	return terminal ? new Promise(resolve => terminal.write(bytes, resolve)) : undefined;
 }
 
+/** Clears the screen and the scrollback for a new feed, once what was written before it is drawn. */
+export function reset(host) {
+	const terminal = terminals.get(host)?.terminal;
+	return terminal ? new Promise(resolve => terminal.write('', () => { terminal.reset(); resolve(); })) : undefined;
+}
+
 export function focus(host) {
 	terminals.get(host)?.terminal.focus();
 }
