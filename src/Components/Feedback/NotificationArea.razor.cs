@@ -135,10 +135,11 @@ public sealed partial class NotificationArea : ComponentBase, IDisposable
     {
         var own = Centre.Items;
         // With no host items the centre's own list passes through unchanged, which keeps its
-        // reference stable for the comparison on _shown.
+        // reference stable for the comparison on _shown. A key the host holds is the host's
+        // item: the centre's under the same key is not drawn beside it.
         var joined = Before.Count == 0 && After.Count == 0
             ? own
-            : [.. Before, .. own, .. After];
+            : [.. Before, .. own.Where(item => !IsOther(item.Key)), .. After];
         _shown.Set(joined);
     }
 

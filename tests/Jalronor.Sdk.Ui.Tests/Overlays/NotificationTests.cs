@@ -88,6 +88,18 @@ public class NotificationTests : KitTest
     }
 
     [Fact]
+    public void AKeyHeldByTheHostAndByTheCentreIsDrawnOnceAsTheHosts()
+    {
+        var centre = Services.GetRequiredService<NotificationCentre>();
+        centre.Show(Item("shared", title: "centre"));
+
+        var area = Render<NotificationArea>(parameters => parameters.Add(area => area.Before, [Item("shared", title: "host")]));
+
+        Assert.Equal(["host"], Titles(area));
+        Assert.Single(centre.Items);
+    }
+
+    [Fact]
     public void TheStackDrawsTheThreeNewestAndABandForTheRest()
     {
         var stack = Render<NotificationStack>(parameters => parameters

@@ -149,7 +149,13 @@ export function hold(panel, id, dotnet, initial) {
         dialog.dotnet.invokeMethodAsync("Submit");
     };
 
+    // A press outside the panel keeps the focus where it is, in the dialog, so Escape still reaches it.
+    dialog.press = event => {
+        if (top() && !panel.contains(event.target)) event.preventDefault();
+    };
+
     document.addEventListener("keydown", dialog.tab, true);
+    document.addEventListener("mousedown", dialog.press, true);
     panel.addEventListener("keydown", dialog.enter);
     dialog.inert = inertAround(panel.closest(".dialog-backdrop") ?? panel);
     held.push(dialog);
@@ -165,6 +171,7 @@ export function release(id) {
     const [dialog] = held.splice(at, 1);
 
     document.removeEventListener("keydown", dialog.tab, true);
+    document.removeEventListener("mousedown", dialog.press, true);
     dialog.panel.removeEventListener("keydown", dialog.enter);
     for (const element of dialog.inert) element.inert = false;
 
