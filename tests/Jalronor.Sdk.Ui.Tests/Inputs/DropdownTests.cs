@@ -1,5 +1,6 @@
 using Jalronor.Sdk.Ui.Primitives.Inputs;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Jalronor.Sdk.Ui.Tests.Inputs;
 
@@ -160,6 +161,24 @@ public class DropdownTests : KitTest
 
         combobox.WaitForAssertion(() => Assert.Equal(["Banana"], Lines(combobox)));
         Assert.Equal(["ban"], asked);
+    }
+
+    [Fact]
+    public void AComboboxLeftBeforeItsSearchRunsOpensNoListBehindTheUser()
+    {
+        var clock = new HandClock();
+        Services.AddSingleton<TimeProvider>(clock);
+        var confirmed = new List<string>();
+        var combobox = Render<Combobox>(p => p.Add(c => c.Label, "Fruit").Add(c => c.Options, Fruits)
+            .Add(c => c.Search, (text, _) => Task.FromResult(new OptionSearchResult { Text = text, Matches = [new OptionMatch { Value = "Banana" }] }))
+            .Add(c => c.OnConfirm, text => confirmed.Add(text)));
+
+        combobox.Find("input").Input("Ba");
+        combobox.Find("input").FocusOut();
+        clock.Pass(OptionSearch.Interval);
+
+        Assert.Empty(combobox.FindAll("[role=listbox]"));
+        Assert.Equal(["Ba"], confirmed);
     }
 
     [Fact]
