@@ -128,7 +128,7 @@ public class DropdownTests : KitTest
         rendered.FindAll("[role=option]").Select(line => line.TextContent).ToArray();
 
     [Fact]
-    public void AComboboxFiltersWhatIsTypedAndConfirmsTheChoice()
+    public async Task AComboboxFiltersWhatIsTypedAndConfirmsTheChoice()
     {
         string? value = null, confirmed = null;
         var combobox = Render<Combobox>(p => p.Add(c => c.Label, "Fruit").Add(c => c.Options, Fruits)
@@ -136,8 +136,9 @@ public class DropdownTests : KitTest
 
         combobox.Find("input").Input("creme");
         combobox.WaitForAssertion(() => Assert.Equal(["Crème brûlée"], Lines(combobox)));
-        combobox.Find("input").KeyDown(new KeyboardEventArgs { Key = "ArrowDown" });
-        combobox.Find("input").KeyDown(new KeyboardEventArgs { Key = "Enter" });
+        // Awaited: the search's render may still hold the renderer when the keys are sent.
+        await combobox.Find("input").KeyDownAsync(new KeyboardEventArgs { Key = "ArrowDown" });
+        await combobox.Find("input").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
 
         Assert.Equal("Crème brûlée", value);
         Assert.Equal("Crème brûlée", confirmed);
