@@ -216,6 +216,12 @@ public sealed class NotificationStack : ComponentBase, IAsyncDisposable
 
             _module = module;
             await _module.InvokeVoidAsync("watch", _stack);
+
+            // Disposed while the watch was awaited: the module went with the component.
+            if (_disposed)
+            {
+                return;
+            }
         }
 
         // Restore focus only when the list changed: on a render without a new list there is
@@ -233,8 +239,9 @@ public sealed class NotificationStack : ComponentBase, IAsyncDisposable
         }
 
         // A notification that crossed the clamp needs its links and expander after all, which
-        // is a second render, not a correction; measuring again then finds nothing new.
-        if (await MeasureAsync(_module))
+        // is a second render, not a correction; measuring again then finds nothing new. A stack
+        // disposed while the focus was restored has no module left to measure with.
+        if (!_disposed && await MeasureAsync(_module))
         {
             StateHasChanged();
         }

@@ -210,6 +210,8 @@ public sealed class Terminal : ComponentBase, IAsyncDisposable
         // What is already in it comes first, so a terminal that had been running before will
         // show what it still has rather than starting the screen from its own top.
         await _module.InvokeVoidAsync("mount", _host, _self, Label, Keys.IsMac, Scrollback);
+        // Disposed while it was mounting, the feed has been let go already and is not taken up again.
+        if (_disposed) return;
         // Listening starts only after mount has returned, and WriteAsync does nothing until
         // _listened is set, so no bytes reach a terminal the page has not created.
         Listen(Feed);

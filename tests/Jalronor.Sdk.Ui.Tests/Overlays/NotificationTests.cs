@@ -163,4 +163,19 @@ public class NotificationTests : KitTest
         Assert.Null(successors["c"]);
         Assert.Equal("elsewhere", restore.Arguments[2]);
     }
+
+    [Fact]
+    public async Task AStackDisposedWhileItsWatchIsAskedAsksTheScriptNothingMore()
+    {
+        var module = JSInterop.SetupModule(TheModule);
+        var watched = module.SetupVoid("watch", _ => true);
+        var stack = Render<NotificationStack>(parameters => parameters.Add(stack => stack.Items, [Item("a")]));
+
+        await stack.Instance.DisposeAsync();
+        watched.SetVoidResult();
+        await stack.InvokeAsync(() => { });
+
+        Assert.False(Renderer.UnhandledException.IsCompleted);
+        Assert.DoesNotContain(module.Invocations, invocation => invocation.Identifier == "measure");
+    }
 }

@@ -125,4 +125,22 @@ public class TerminalTests : KitTest
         await room.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Single(module.Invocations["dispose"]);
     }
+
+    [Fact]
+    public async Task ATerminalDisposedWhileMountingDoesNotHoldTheSource()
+    {
+        var module = JSInterop.SetupModule(Module);
+        var mounted = module.SetupVoid("mount", _ => true);
+        var feed = new TerminalFeed();
+        var cut = Render<Terminal>(parameters => parameters.Add(terminal => terminal.Feed, feed).Add(terminal => terminal.Label, "Shell"));
+        await Eventually(() => Assert.Single(module.Invocations["mount"]));
+
+        await cut.Instance.DisposeAsync();
+        mounted.SetVoidResult();
+        // What the mount's return goes on to do runs on the renderer, ahead of this.
+        await cut.InvokeAsync(() => { });
+
+        feed.Append(new byte[TerminalFeed.Backlog]);
+        Assert.True(feed.WaitForRoomAsync(CancellationToken.None).IsCompleted);
+    }
 }
