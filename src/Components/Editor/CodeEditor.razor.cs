@@ -135,8 +135,8 @@ public sealed partial class CodeEditor : ComponentBase, IAsyncDisposable
 			_given = given;
 			var at = _told.FindLastIndex(each => ReferenceEquals(each, given));
 			// The given text is one the editor itself reported, so it and every older told text
-			// are dropped and nothing is written back.
-			if (at >= 0) _told.RemoveRange(0, at + 1);
+			// are dropped and nothing is written back, nor a write still waiting.
+			if (at >= 0) { _told.RemoveRange(0, at + 1); _toWrite = null; }
 			else if (_shown is not null) _toWrite = given;
 			return;
 		}
@@ -148,11 +148,12 @@ public sealed partial class CodeEditor : ComponentBase, IAsyncDisposable
 		if (echo >= 0)
 		{
 			_told.RemoveRange(0, echo + 1);
+			_toWrite = null;
 			return;
 		}
 		// A text that only differs from the shown text before ToldChanges.HeldAs is treated as the
-		// same and is not written.
-		if (_shown is not null && !string.Equals(ToldChanges.HeldAs(given), Shown, StringComparison.Ordinal)) _toWrite = given;
+		// same and is not written, and a write still waiting for the loading is dropped.
+		if (_shown is not null) _toWrite = string.Equals(ToldChanges.HeldAs(given), Shown, StringComparison.Ordinal) ? null : given;
 	}
 	/// <inheritdoc/>
 	protected override async Task OnAfterRenderAsync(bool firstRender)

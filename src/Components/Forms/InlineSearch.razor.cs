@@ -341,21 +341,23 @@ public sealed class InlineSearch : ComponentBase, IAsyncDisposable
         }
         builder.OpenElement(44, "div");
         builder.AddAttribute(45, "class", "inline-search-steps");
-        // The stepping buttons are always shown, even with no callbacks; clicking them then
-        // invokes nothing.
-        builder.OpenComponent<ToolbarButton>(47);
-        builder.AddComponentParameter(48, "Icon", "general/up");
-        builder.AddComponentParameter(49, "Label", Text["InlineSearch_Previous"].Value);
-        builder.AddComponentParameter(50, "Shortcut", PreviousShortcut);
-        builder.AddComponentParameter(51, "OnClick", EventCallback.Factory.Create(this, OnPrevious));
-        builder.CloseComponent();
-        builder.AddMarkupContent(52, "\n            ");
-        builder.OpenComponent<ToolbarButton>(53);
-        builder.AddComponentParameter(54, "Icon", "general/down");
-        builder.AddComponentParameter(55, "Label", Text["InlineSearch_Next"].Value);
-        builder.AddComponentParameter(56, "Shortcut", NextShortcut);
-        builder.AddComponentParameter(57, "OnClick", EventCallback.Factory.Create(this, OnNext));
-        builder.CloseComponent();
+        // The stepping buttons are shown only when a callback offers the stepping.
+        if (Steps)
+        {
+            builder.OpenComponent<ToolbarButton>(47);
+            builder.AddComponentParameter(48, "Icon", "general/up");
+            builder.AddComponentParameter(49, "Label", Text["InlineSearch_Previous"].Value);
+            builder.AddComponentParameter(50, "Shortcut", PreviousShortcut);
+            builder.AddComponentParameter(51, "OnClick", EventCallback.Factory.Create(this, OnPrevious));
+            builder.CloseComponent();
+            builder.AddMarkupContent(52, "\n            ");
+            builder.OpenComponent<ToolbarButton>(53);
+            builder.AddComponentParameter(54, "Icon", "general/down");
+            builder.AddComponentParameter(55, "Label", Text["InlineSearch_Next"].Value);
+            builder.AddComponentParameter(56, "Shortcut", NextShortcut);
+            builder.AddComponentParameter(57, "OnClick", EventCallback.Factory.Create(this, OnNext));
+            builder.CloseComponent();
+        }
         if (FilteredChanged.HasDelegate)
         {
             builder.OpenComponent<ToolbarButton>(58);

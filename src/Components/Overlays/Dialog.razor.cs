@@ -427,6 +427,11 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
         _self ??= DotNetObjectReference.Create(this);
 
         await KeepTheGripsAsync(_module, _self);
+        // Left while the grips were being attached, so the module is let go already.
+        if (_disposed)
+        {
+            return;
+        }
 
         // _held is set before the awaited call, so a render that re-enters during the await does
         // not hold the panel a second time. DisposeAsync uses the flag to decide whether "release"

@@ -33,7 +33,16 @@ internal sealed class RovingFocus(IJSRuntime script) : IAsyncDisposable
         _orientation = orientation;
         _row = row;
 
-        await (await ModuleAsync()).InvokeVoidAsync("rove", row, orientation);
+        try
+        {
+            await (await ModuleAsync()).InvokeVoidAsync("rove", row, orientation);
+        }
+        catch
+        {
+            _orientation = null; // a row that was not wired is asked for again by the next render
+
+            throw;
+        }
     }
 
     public ValueTask DisposeAsync() => ScriptModules.LetGoAsync(_module, "release", _row);

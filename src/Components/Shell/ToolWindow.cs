@@ -16,8 +16,9 @@ namespace Jalronor.Sdk.Ui.Components.Shell;
 public sealed class ToolWindow : ComponentBase, IHandleEvent
 {
     /// <summary>
-    /// Captured from the options button's render so FocusOptionsAsync can reach it; stays null
-    /// while OnOptions has no delegate, and focusing then does nothing.
+    /// Captured from the options button's render so FocusOptionsAsync can reach it; null until
+    /// then, and kept past the button's removal, so focusing looks at OnOptions and does nothing
+    /// while it has no delegate.
     /// </summary>
     ToolbarButton? _options;
 
@@ -116,7 +117,7 @@ public sealed class ToolWindow : ComponentBase, IHandleEvent
     /// Moves focus to the options button — the surface opened from it restores focus here
     /// when its content is gone, standing in for the press that opened it.
     /// </summary>
-    public ValueTask FocusOptionsAsync() => _options?.FocusAsync() ?? ValueTask.CompletedTask;
+    public ValueTask FocusOptionsAsync() => (OnOptions.HasDelegate ? _options?.FocusAsync() : null) ?? ValueTask.CompletedTask;
 
     /// <summary>
     /// Supplies the options and hide labels, looked up by key on every render so a culture change

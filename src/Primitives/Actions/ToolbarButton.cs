@@ -154,7 +154,7 @@ public sealed partial class ToolbarButton : ComponentBase, IHandleEvent
 		builder.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ClickAsync));
 
 		builder.AddElementReferenceCapture(10, __value => _button = __value);
-		if (Icon is not null)
+		if (!string.IsNullOrEmpty(Icon))
 		{
 			builder.OpenComponent<Icon>(11);
 			builder.AddComponentParameter(12, nameof(Primitives.Icons.Icon.Name), Icon);
