@@ -153,7 +153,7 @@ public sealed partial class ToolbarButton : ComponentBase, IHandleEvent
 		// still invokes nothing.
 		builder.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ClickAsync));
 
-		builder.AddElementReferenceCapture(10, __value => _button = __value);
+		builder.AddElementReferenceCapture(10, element => _button = element);
 		if (!string.IsNullOrEmpty(Icon))
 		{
 			builder.OpenComponent<Icon>(11);
