@@ -120,11 +120,11 @@ public sealed class Keyboard
     {
         ArgumentNullException.ThrowIfNull(key);
 
-        var whether = IsMac
+        var modifiersHeld = IsMac
             ? key is { MetaKey: true, AltKey: true, ShiftKey: false, CtrlKey: false }
             : key is { CtrlKey: true, AltKey: true, ShiftKey: false, MetaKey: false };
 
-        if (!whether)
+        if (!modifiersHeld)
         {
             return 0;
         }
@@ -330,18 +330,18 @@ public sealed class Keyboard
                 + (shortcut.Key == "Enter" ? "↵" : shortcut.Key);
         }
 
-        var ways = new StringBuilder();
+        var written = new StringBuilder();
 
         foreach (var (enabled, symbol) in new[] { (shortcut.Command, "Ctrl"), (shortcut.Alt, "Alt"), (shortcut.Shift, "Shift") })
         {
             if (enabled)
             {
-                ways.Append(symbol)
+                written.Append(symbol)
                     .Append('+');
             }
         }
 
-        return ways.Append(shortcut.Key)
+        return written.Append(shortcut.Key)
             .ToString();
     }
 
@@ -353,7 +353,7 @@ public sealed class Keyboard
         ArgumentNullException.ThrowIfNull(shortcut);
         shortcut = Pressed(shortcut);
 
-        var ways = new StringBuilder();
+        var written = new StringBuilder();
 
         foreach (var (enabled, symbol) in new[]
         {
@@ -365,12 +365,12 @@ public sealed class Keyboard
         {
             if (enabled)
             {
-                ways.Append(symbol)
+                written.Append(symbol)
                     .Append('+');
             }
         }
 
-        return ways.Append(shortcut.Key)
+        return written.Append(shortcut.Key)
             .ToString();
     }
 
