@@ -47,7 +47,7 @@ internal sealed class ScriptModule
 
         // Calls that overlap await the same import. A failed import is cleared,
         // so a later call imports again instead of getting the same failure.
-        var importing = _importing ??= ArriveAsync(script);
+        var importing = _importing ??= ImportModuleAsync(script);
         try
         {
             return await importing;
@@ -59,7 +59,7 @@ internal sealed class ScriptModule
         }
     }
 
-    private async Task<bool> ArriveAsync(IJSRuntime script)
+    private async Task<bool> ImportModuleAsync(IJSRuntime script)
     {
         var module = await script.InvokeAsync<IJSObjectReference>("import", Path);
         // The module may be released while its import is under way; the late reference is let go
