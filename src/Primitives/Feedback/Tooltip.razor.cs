@@ -240,13 +240,11 @@ public sealed partial class Tooltip : ComponentBase, IAsyncDisposable
 
         _waiting = new CancellationTokenSource();
 
-        CancellationToken delay = _waiting.Token;
-
         try
         {
             // Waits on the injected clock, so a substitute TimeProvider decides when the moment
             // has passed.
-            await Task.Delay(TheMoment, Clock, delay);
+            await Task.Delay(TheMoment, Clock, _waiting.Token);
         }
         catch (OperationCanceledException)
         {
