@@ -40,7 +40,7 @@ public sealed partial class ProjectIcon : ComponentBase
         }
     }
 
-    private string Step => Size == ProjectIconSize.Large ? "project-icon-large" : "project-icon-small";
+    private string SizeClass => Size == ProjectIconSize.Large ? "project-icon-large" : "project-icon-small";
 
     /// <summary>
     /// The default None, and any colour not listed, falls to the neutral class.
