@@ -12,13 +12,13 @@ internal static partial class IconPair
 	/// Keyed by glyph instance, not record value; an entry lasts as long as its glyph, and null
 	/// results are kept too, so failed merges are not retried.
 	/// </summary>
-	private static readonly ConditionalWeakTable<IconGlyph, Vector> Kept = new();
+	private static readonly ConditionalWeakTable<IconGlyph, Merged> Kept = new();
 
 	public static string? Of(IconGlyph glyph)
 	{
 		return Kept.GetValue(glyph, static (IconGlyph pair) =>
 		{
-			return new Vector(pair.DarkMarkup is { } dark ? Together(pair.Markup, dark) : null);
+			return new Merged(pair.DarkMarkup is { } dark ? Together(pair.Markup, dark) : null);
 		}).Markup;
 	}
 
@@ -69,21 +69,21 @@ internal static partial class IconPair
 	/// </summary>
 	private static bool Write(StringBuilder together, Match lightTag, Match darkTag)
 	{
-		string documentLight = lightTag.Value;
+		string lightTagText = lightTag.Value;
 		string name = lightTag.Groups["name"].Value;
 
 		// Anything besides an opening tag, including a comment, is kept as it is, provided both documents hold the same
-		if (name.Length is 0 || documentLight[1] == '/' || darkTag.Groups["name"].Length is 0 || darkTag.Value[1] == '/')
+		if (name.Length is 0 || lightTagText[1] == '/' || darkTag.Groups["name"].Length is 0 || darkTag.Value[1] == '/')
 		{
-			if (!TheSameText(documentLight.AsSpan(), darkTag.Value.AsSpan())) return false;
+			if (!TheSameText(lightTagText.AsSpan(), darkTag.Value.AsSpan())) return false;
 
-			together.Append(documentLight);
+			together.Append(lightTagText);
 
 			return true;
 		}
 			
 		// Length of the closing "/>" or ">"; new attributes go just before it.
-		int suffix = documentLight.EndsWith("/>", StringComparison.Ordinal) ? 2 : 1;
+		int suffix = lightTagText.EndsWith("/>", StringComparison.Ordinal) ? 2 : 1;
 		MatchCollection attributes = AnAttribute().Matches(lightTag.Groups["attributes"].Value);
 		Dictionary<string, string> other = new(StringComparer.Ordinal);
 
@@ -100,7 +100,7 @@ internal static partial class IconPair
 			return false;
 
 		List<(string Attribute, string Light, string Dark)> changes = [];
-		bool drawn = false;
+		bool styled = false;
 
 		foreach (Match attribute in attributes)
 		{
@@ -110,7 +110,7 @@ internal static partial class IconPair
 
 			// Such a tag never reaches the rewrite, so the class and style appended below cannot
 			// duplicate existing ones.
-			drawn |= attributeName is "class" or "style" or "color";
+			styled |= attributeName is "class" or "style" or "color";
 
 			// Two values which differ must both be colours of an attribute which takes a colour
 			if (!string.Equals(lightValue, darkValue, IsAColour(attributeName)
@@ -126,28 +126,28 @@ internal static partial class IconPair
 
 		if (changes.Count is 0)
 		{
-			together.Append(documentLight);
+			together.Append(lightTagText);
 
 			return true;
 		}
 
 		// Either every change is the same pair of colours, or the shape differs in its fill and its stroke
-		bool itHolds = changes.TrueForAll(change => TheSame(change, changes[0]));
-		(string Attribute, string Light, string Dark) sameAs = itHolds
+		bool onePair = changes.TrueForAll(change => TheSame(change, changes[0]));
+		(string Attribute, string Light, string Dark) sameAs = onePair
 			? changes[0]
 			: changes.Find(change => change.Attribute is Fill);
 
-		(string Attribute, string Light, string Dark) strokeAs = !itHolds
+		(string Attribute, string Light, string Dark) strokeAs = !onePair
 			? changes.Find(change => change.Attribute is Stroke)
 			: default;
 
 		// A shape styled by class, style or color is left alone, and changes of two kinds must be exactly a fill and a stroke
-		if (drawn || !itHolds && (changes.Count != 2 || sameAs.Attribute is null || strokeAs.Attribute is null))
+		if (styled || !onePair && (changes.Count != 2 || sameAs.Attribute is null || strokeAs.Attribute is null))
 			return false;
 
-		// Attribute value indexes are relative to the attributes group, so rest shifts them into
+		// Attribute value indexes are relative to the attributes group, so attributesAt shifts them into
 		// the whole tag.
-		int were = 0, rest = lightTag.Groups["attributes"].Index - lightTag.Index;
+		int copied = 0, attributesAt = lightTag.Groups["attributes"].Index - lightTag.Index;
 
 		foreach (Match attribute in attributes)
 		{
@@ -160,16 +160,16 @@ internal static partial class IconPair
 
 			Group value = attribute.Groups["value"];
 
-			together.Append(documentLight, were, count: rest + value.Index - were)
+			together.Append(lightTagText, copied, count: attributesAt + value.Index - copied)
 				.Append("currentColor");
 
-			were = rest + value.Index + value.Length;
+			copied = attributesAt + value.Index + value.Length;
 		}
 		
-		together.Append(documentLight, were, documentLight.Length - suffix - were);
+		together.Append(lightTagText, copied, lightTagText.Length - suffix - copied);
 		
 		// Keeps a space between the last attribute and the appended class.
-		if (!char.IsWhiteSpace(documentLight[documentLight.Length - (suffix + 1)])) together.Append(value: ' ');
+		if (!char.IsWhiteSpace(lightTagText[lightTagText.Length - (suffix + 1)])) together.Append(value: ' ');
 
 		together.Append(strokeAs.Attribute is null
 			? "class=\"icon-themed\""
@@ -184,7 +184,7 @@ internal static partial class IconPair
 			together.Append(";--icon-stroke-light:").Append(strokeAs.Light)
 				.Append(";--icon-stroke-dark:").Append(strokeAs.Dark);
 
-		together.Append(value: '"').Append(documentLight, documentLight.Length - suffix, suffix);
+		together.Append(value: '"').Append(lightTagText, lightTagText.Length - suffix, suffix);
 		
 		return true;
 	}
@@ -207,9 +207,9 @@ internal static partial class IconPair
 	[GeneratedRegex("^(?!(?:none|inherit|initial|unset|revert)$)(?:#[0-9a-f]{3,8}|[a-z]+|(?:rgb|rgba|hsl|hsla)\\([0-9a-z.,%/\\s+-]*\\))$", RegexOptions.IgnoreCase)]
 	private static partial Regex AColour();
 
-	private sealed class Vector
+	private sealed class Merged
 	{
-		public Vector(string? markup) => this.Markup = markup;
+		public Merged(string? markup) => this.Markup = markup;
 
 		public string? Markup { get; }
 	}
