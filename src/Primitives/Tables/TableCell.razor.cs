@@ -74,14 +74,14 @@ public sealed partial class TableCell : ComponentBase
 	RenderFragment? _grip;
 
 	/// <summary>
-	/// The fragment is built once. Call reads Width and Column each time it renders, so caching it
+	/// The fragment is built once. WriteGrip reads Width and Column each time it renders, so caching it
 	/// freezes neither.
 	/// </summary>
-	RenderFragment? Grip => _grip ??= Call;
+	RenderFragment? Grip => _grip ??= WriteGrip;
 
 	Func<int, Task>? _resize;
 
-	void Call(RenderTreeBuilder builder)
+	void WriteGrip(RenderTreeBuilder builder)
 	{
 		builder.OpenComponent<ColumnGrip>(0);
 		// A cell with no width gives the grip the minimum, 60, as its aria-valuenow.
