@@ -74,22 +74,22 @@ public sealed partial class TableRow : ComponentBase
 	/// of its own.
 	/// </summary>
 	internal static void Write(
-		RenderTreeBuilder __builder,
+		RenderTreeBuilder builder,
 		string classes,
 		string? selected,
 		IReadOnlyDictionary<string, object>? attributes,
 		RenderFragment? cells)
 	{
-		__builder.OpenElement(13, "div");
+		builder.OpenElement(13, "div");
 		// Attributes given here come before class and role, so the row's own class and role
 		// written after them replace any given.
-		__builder.AddMultipleAttributes(14, attributes);
-		__builder.AddAttribute(15, "class", classes);
-		__builder.AddAttribute(16, "role", "row");
+		builder.AddMultipleAttributes(14, attributes);
+		builder.AddAttribute(15, "class", classes);
+		builder.AddAttribute(16, "role", "row");
 		// A null selected writes no aria-selected at all.
-		__builder.AddAttribute(17, "aria-selected", selected);
-		__builder.AddContent(19, cells);
-		__builder.CloseElement();
+		builder.AddAttribute(17, "aria-selected", selected);
+		builder.AddContent(19, cells);
+		builder.CloseElement();
 	}
 
 	/// <summary>
