@@ -96,12 +96,12 @@ public sealed partial class Combobox : ComponentBase, IAsyncDisposable
 		// Options swapped out: what was found matched the old ones, so the search is run again.
 		if (!ReferenceEquals(_searchedIn, Options))
 		{
-			var resettledOrNot = _searchedIn != null; // The first time around there's nothing to go stale.
+			var swapped = _searchedIn != null; // The first time around there's nothing to go stale.
 			_searchedIn = Options;
 			_byValue = null;
 			// A rerun happens only if results were showing or a search was pending, and only for
 			// non-empty text. Otherwise the full list stays as it is.
-			if (resettledOrNot && !Disabled && (_found != null || _searching) && Value is { Length: > 0 } left)
+			if (swapped && !Disabled && (_found != null || _searching) && Value is { Length: > 0 } left)
 			{
 				_searching = true;
 				Searches.NowAsync(Search ?? SearchTheOptionsAsync, left);
