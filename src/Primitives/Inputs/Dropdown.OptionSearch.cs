@@ -124,7 +124,7 @@ public static class OptionSearch
         // A match in the secondary text keeps the option but leaves Mark null, since the range
         // would not point into the label.
         return option.Also is not null && SearchMark.Find(culture, option.Also, text) is not null
-            ? ((Range?)null, true)
+            ? (null, true)
             : null;
     }
 }
