@@ -1256,21 +1256,21 @@ public sealed partial class DataTable<TItem> : ComponentBase, IAsyncDisposable
 
     private void TakeTheChords()
     {
-        bool selectableOnes = OnRowShortcut.HasDelegate && RowShortcuts != null;
+        bool answersShortcuts = OnRowShortcut.HasDelegate && RowShortcuts != null;
         bool multiple = SelectsMany && _selection.Count > 1;
-        (bool, bool, bool, bool, bool, bool) settings = (selectableOnes, Menus, OnEscape.HasDelegate, Disabled, SelectsMany, multiple);
+        (bool, bool, bool, bool, bool, bool) settings = (answersShortcuts, Menus, OnEscape.HasDelegate, Disabled, SelectsMany, multiple);
 
         if (!ReferenceEquals(RowShortcuts, _shortcutsGiven))
         {
             if (RowShortcuts != null)
             {
-                foreach (KeyShortcut selectable in RowShortcuts)
+                foreach (KeyShortcut shortcut in RowShortcuts)
                 {
                     // A plain key the rows answer themselves cannot be a shortcut; with Command,
                     // Shift or Alt held it can.
-                    if (selectable != null && !selectable.Command && !selectable.Shift && !selectable.Alt && KeysOfTheRows.Contains(selectable.Key))
+                    if (shortcut != null && !shortcut.Command && !shortcut.Shift && !shortcut.Alt && KeysOfTheRows.Contains(shortcut.Key))
                     {
-                        throw new ArgumentException($"The shortcut '{selectable.Key}' of the rows is a key the rows of a table answer themselves.", nameof(RowShortcuts));
+                        throw new ArgumentException($"The shortcut '{shortcut.Key}' of the rows is a key the rows of a table answer themselves.", nameof(RowShortcuts));
                     }
                 }
             }
@@ -1294,7 +1294,7 @@ public sealed partial class DataTable<TItem> : ComponentBase, IAsyncDisposable
         }
 
         List<string> chords = new();
-        if (selectableOnes)
+        if (answersShortcuts)
         {
             foreach (KeyShortcut shortcut in RowShortcuts!)
             {
