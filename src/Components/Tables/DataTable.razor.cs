@@ -1430,7 +1430,7 @@ public sealed partial class DataTable<TItem> : ComponentBase, IAsyncDisposable
 
         if (!_manySet || !ReferenceEquals(Selection, _selectionGiven))
         {
-            bool turned = _manySet;
+            bool takenBefore = _manySet;
             _manySet = true;
             _selectionGiven = Selection;
             // The rows are kept as they were when no rows are given, so a selection can follow
@@ -1440,7 +1440,7 @@ public sealed partial class DataTable<TItem> : ComponentBase, IAsyncDisposable
             RowSelection given = Selection ?? RowSelection.None;
             // The first selection, one the parent chose itself, or the newest told one coming back
             // is taken as it is.
-            if (!turned || _chosenMany is not { } turnedFor || given.SameAs(turnedFor))
+            if (!takenBefore || _chosenMany is not { } newestTold || given.SameAs(newestTold))
             {
                 _chosenMany = null;
                 _toldMany.Clear();
@@ -1450,12 +1450,12 @@ public sealed partial class DataTable<TItem> : ComponentBase, IAsyncDisposable
 
             // The parent has sent back one of the selections it was told of. Cut off at that one, so
             // none before it is matched again.
-            int ret = _toldMany.FindIndex(each => each.SameAs(given));
-            if (ret >= 0)
+            int cameBack = _toldMany.FindIndex(each => each.SameAs(given));
+            if (cameBack >= 0)
             {
                 // For example, with picks A, B and C told and B coming back, A and B are dropped
                 // and C is still awaited.
-                _toldMany.RemoveRange(0, ret + 1);
+                _toldMany.RemoveRange(0, cameBack + 1);
             }
             else
             {
@@ -1600,10 +1600,10 @@ public sealed partial class DataTable<TItem> : ComponentBase, IAsyncDisposable
         }
 
         // One of the earlier picks has come back; the later ones are still on their way.
-        int response = _selectedKey != null ? _toldOne.IndexOf(_selectedKey) : -1;
-        if (response >= 0)
+        int cameBack = _selectedKey != null ? _toldOne.IndexOf(_selectedKey) : -1;
+        if (cameBack >= 0)
         {
-            _toldOne.RemoveRange(0, response + 1);
+            _toldOne.RemoveRange(0, cameBack + 1);
             return;
         }
 
