@@ -142,11 +142,11 @@ public sealed partial class ColumnChooser
         }
 
         var elsewhere = new List<string>();
-        foreach (var door in Elsewhere)
+        foreach (var column in Elsewhere)
         {
-            if (Hidden.Contains(door.Key))
+            if (Hidden.Contains(column.Key))
             {
-                elsewhere.Add(Text["ColumnChooser_HiddenElsewhere", door.Label, door.Where].Value);
+                elsewhere.Add(Text["ColumnChooser_HiddenElsewhere", column.Label, column.Where].Value);
             }
         }
 
