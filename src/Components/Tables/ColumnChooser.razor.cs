@@ -302,21 +302,21 @@ public sealed partial class ColumnChooser
         await HiddenChanged.InvokeAsync(hidden);
 
         // A newly hidden column that the sort uses is taken out of the sort, and the change is announced.
-        string? display = null;
+        string? unsorted = null;
         // Only the first newly hidden column the sort uses is removed per choice. Show-all never
         // adds keys, so it never touches the sort.
         foreach (var column in newlyHidden)
         {
             if (Sort?.PositionOf(column) is not null)
             {
-                display = column;
+                unsorted = column;
                 break;
             }
         }
-        if (Sort is { } current && display is not null)
+        if (Sort is { } current && unsorted is not null)
         {
-            Sort = current.Without(display);
-            var label = ColumnOf(display)?.Label ?? display;
+            Sort = current.Without(unsorted);
+            var label = ColumnOf(unsorted)?.Label ?? unsorted;
             // A sort key with no matching column is announced by its key.
             _sortRemoved = Text["ColumnChooser_SortRemoved", label].Value;
             await SortChanged.InvokeAsync(Sort);
