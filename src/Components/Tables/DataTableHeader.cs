@@ -169,7 +169,7 @@ internal sealed class DataTableHeader : ComponentBase
 
          builder.OpenComponent<CascadingValue<Int32>>(20);
          KeyBy(builder, column);
-         builder.AddComponentParameter(21, nameof(CascadingValue<>.Name), "Jalronor.Sdk.Ui.TableCell.Column");
+         builder.AddComponentParameter(21, nameof(CascadingValue<>.Name), TableCell.PlaceOfTheColumn);
          // Columns are placed consecutively from the first place; with a first place of 2, the
          // third column gets index 4.
          builder.AddComponentParameter(22, nameof(CascadingValue<>.Value), first + index);
