@@ -252,8 +252,8 @@ public sealed class TreeRows : IReadOnlyList<TreeRow>
             foreach(var item in items)
             {
                 var empty = item.Placeholder;
-                var doesntUncheck = unchecks || item.Uncheckable;         //Under an uncheckable item nothing can be ticked.
-                var node = new Node(item, parent, empty ? -1 : place, item.Children is null, doesntUncheck, excluded || empty);
+                var uncheckable = unchecks || item.Uncheckable;         //Under an uncheckable item nothing can be ticked.
+                var node = new Node(item, parent, empty ? -1 : place, item.Children is null, uncheckable, excluded || empty);
                 var at = Nodes.Count;
                 Nodes.Add(node);
 
@@ -272,7 +272,7 @@ public sealed class TreeRows : IReadOnlyList<TreeRow>
                 {
                     // Children are walked even under a closed branch so their nodes and counts
                     // exist; only their rows are left out, because shown is passed on as false.
-                    var (below, under) = Add(children, level + 1, at, item!.Key, shown && open, doesntUncheck, node.Excluded);
+                    var (below, under) = Add(children, level + 1, at, item!.Key, shown && open, uncheckable, node.Excluded);
                     node.Held = below;
                     // A placeholder contributes nothing to its parent's counts, and an uncheckable
                     // branch keeps its leaves in All but zeroes its checkable counts.
@@ -289,7 +289,7 @@ public sealed class TreeRows : IReadOnlyList<TreeRow>
                 //Where the subtree ends is known only now that everything under it has been added.
                 node.End = Nodes.Count;
                 leaves = leaves.Plus(own);
-                if(shown) Rows[index] = RowOf(item!, level, parentRow, open, own, doesntUncheck);
+                if(shown) Rows[index] = RowOf(item!, level, parentRow, open, own, uncheckable);
             }
             return (place, leaves);
         }
