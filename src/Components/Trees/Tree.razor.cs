@@ -499,16 +499,16 @@ public sealed class Tree : ComponentBase, IAsyncDisposable
         // The time left until the next report is allowed. With no earlier report, or once the
         // interval has passed, the report goes out now. For example, a report at t=0 with a 100 ms
         // interval and a scroll at t=30 waits 70 ms.
-        var since = _toldAt is { } at ? at + VisibleInterval - Clock.GetUtcNow() : TimeSpan.Zero;
+        var wait = _toldAt is { } at ? at + VisibleInterval - Clock.GetUtcNow() : TimeSpan.Zero;
 
-        if (since <= TimeSpan.Zero)
+        if (wait <= TimeSpan.Zero)
         {
             return TellAsync();
         }
 
         // The timer fires once, on a thread pool thread, so the report is marshalled back to the
         // renderer's context through InvokeAsync.
-        _telling = Clock.CreateTimer(_ => _ = InvokeAsync(TellDueAsync), null, since, Timeout.InfiniteTimeSpan);
+        _telling = Clock.CreateTimer(_ => _ = InvokeAsync(TellDueAsync), null, wait, Timeout.InfiniteTimeSpan);
 
         return Task.CompletedTask;
     }
