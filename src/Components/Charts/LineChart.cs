@@ -239,7 +239,7 @@ public sealed partial class LineChart : ComponentBase, IAsyncDisposable
             return [];
         }
 
-        var eyelets = new List<LineChartDiamond>();
+        var diamonds = new List<LineChartDiamond>();
         var first = 0;
         // Runs one step past the end so the last open run of instants is always flushed; a run
         // closes when the next instant sits TheNearest pixels or more to the right of the previous
@@ -254,11 +254,11 @@ public sealed partial class LineChart : ComponentBase, IAsyncDisposable
                 continue;
             }
 
-            eyelets.Add(DiamondOf(instants, first, index));
+            diamonds.Add(DiamondOf(instants, first, index));
             first = index;
         }
 
-        return eyelets;
+        return diamonds;
     }
 
     private LineChartDiamond DiamondOf(IReadOnlyList<LineChartInstant> instants, int first, int end)
