@@ -451,7 +451,7 @@ public sealed partial class TimeLanes : ComponentBase, IAsyncDisposable
             builder.AddAttribute(12, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, PressAsync));
             // The script measures and watches this frame, so the reference must be the frame
             // element itself.
-            builder.AddElementReferenceCapture(13, __value => _frame = __value);
+            builder.AddElementReferenceCapture(13, value => _frame = value);
 
             // The axis, drawn once so that every timeline measures itself against it rather than doing the
             // arithmetic for itself and getting it subtly differently. Empty where nothing stands for a
@@ -465,7 +465,7 @@ public sealed partial class TimeLanes : ComponentBase, IAsyncDisposable
             builder.AddAttribute(19, "class", "time-lanes-track");
             builder.OpenElement(20, "span");
             builder.AddAttribute(21, "class", "time-lanes-room");
-            builder.AddElementReferenceCapture(22, __value => _room = __value);
+            builder.AddElementReferenceCapture(22, value => _room = value);
             builder.OpenElement(23, "svg");
             builder.AddAttribute(24, "class", "time-lanes-scale");
 
@@ -551,65 +551,65 @@ public sealed partial class TimeLanes : ComponentBase, IAsyncDisposable
             builder.OpenComponent<Virtualize<TimeLanesDrawnLane>>(62);
             builder.AddComponentParameter(63, "Items", Layout.Lanes);
             builder.AddComponentParameter(64, "ItemSize", TheRowHeight);
-            builder.AddComponentParameter(66, "ChildContent", (RenderFragment<TimeLanesDrawnLane>)((TimeLanesDrawnLane lane) => __builder2 =>
+            builder.AddComponentParameter(66, "ChildContent", (RenderFragment<TimeLanesDrawnLane>)((TimeLanesDrawnLane lane) => laneBuilder =>
             {
-            __builder2.OpenElement(0, "div");
-            __builder2.AddAttribute(1, "class", "time-lanes-lane");
-            __builder2.AddAttribute(2, "role", "group");
-            __builder2.AddAttribute(3, "aria-label", lane.Lane.Label);
-            __builder2.AddAttribute(4, "data-time-lane", lane.Lane.Key);
+            laneBuilder.OpenElement(0, "div");
+            laneBuilder.AddAttribute(1, "class", "time-lanes-lane");
+            laneBuilder.AddAttribute(2, "role", "group");
+            laneBuilder.AddAttribute(3, "aria-label", lane.Lane.Label);
+            laneBuilder.AddAttribute(4, "data-time-lane", lane.Lane.Key);
             // Keying by lane and item keys lets the virtualized rows keep their elements as the
             // data shifts.
-            __builder2.SetKey(lane.Lane.Key);
-            __builder2.OpenElement(5, "span");
-            __builder2.AddAttribute(6, "class", "time-lanes-heading");
-            __builder2.OpenElement(7, "span");
-            __builder2.AddAttribute(8, "class", "time-lanes-label");
-            __builder2.AddContent(9, lane.Lane.Label);
-            __builder2.CloseElement();
+            laneBuilder.SetKey(lane.Lane.Key);
+            laneBuilder.OpenElement(5, "span");
+            laneBuilder.AddAttribute(6, "class", "time-lanes-heading");
+            laneBuilder.OpenElement(7, "span");
+            laneBuilder.AddAttribute(8, "class", "time-lanes-label");
+            laneBuilder.AddContent(9, lane.Lane.Label);
+            laneBuilder.CloseElement();
             if (!string.IsNullOrEmpty(lane.Lane.Caption))
             {
-            __builder2.OpenElement(10, "span");
-            __builder2.AddAttribute(11, "class", "time-lanes-caption");
-            __builder2.AddContent(12, lane.Lane.Caption);
-            __builder2.CloseElement();
+            laneBuilder.OpenElement(10, "span");
+            laneBuilder.AddAttribute(11, "class", "time-lanes-caption");
+            laneBuilder.AddContent(12, lane.Lane.Caption);
+            laneBuilder.CloseElement();
             }
-            __builder2.CloseElement();
-            __builder2.AddMarkupContent(13, "\n                        ");
+            laneBuilder.CloseElement();
+            laneBuilder.AddMarkupContent(13, "\n                        ");
 
-            __builder2.OpenElement(14, "span");
-            __builder2.AddAttribute(15, "class", "time-lanes-track");
-            __builder2.OpenElement(16, "span");
-            __builder2.AddAttribute(17, "class", "time-lanes-room");
+            laneBuilder.OpenElement(14, "span");
+            laneBuilder.AddAttribute(15, "class", "time-lanes-track");
+            laneBuilder.OpenElement(16, "span");
+            laneBuilder.AddAttribute(17, "class", "time-lanes-room");
 
             var items = ItemsOf(lane);
             for (var index = 0; index < items.Count; index++)
             {
             var item = items[index];
-            __builder2.OpenElement(18, "span");
+            laneBuilder.OpenElement(18, "span");
             // This id is the one OptionOf parses and aria-activedescendant points at.
-            __builder2.AddAttribute(19, "id", OptionId(lane.Place, index));
-            __builder2.AddAttribute(20, "class", item.Bar ? TheClassesOfABar : TheClassesOfAMark);
-            __builder2.AddAttribute(21, "role", "option");
-            __builder2.AddAttribute(22, "data-time-item", item.Key);
-            __builder2.AddAttribute(23, "data-time-bar", item.Bar);
-            __builder2.AddAttribute(24, "data-time-open", item.Open);
-            __builder2.AddAttribute(25, "data-time-cut", item.Cut);
+            laneBuilder.AddAttribute(19, "id", OptionId(lane.Place, index));
+            laneBuilder.AddAttribute(20, "class", item.Bar ? TheClassesOfABar : TheClassesOfAMark);
+            laneBuilder.AddAttribute(21, "role", "option");
+            laneBuilder.AddAttribute(22, "data-time-item", item.Key);
+            laneBuilder.AddAttribute(23, "data-time-bar", item.Bar);
+            laneBuilder.AddAttribute(24, "data-time-open", item.Open);
+            laneBuilder.AddAttribute(25, "data-time-cut", item.Cut);
             // The attribute is left out when the count is one.
-            __builder2.AddAttribute(26, "data-time-count", item.Count > 1 ? item.Count.ToString(CultureInfo.CurrentCulture) : null);
-            __builder2.AddAttribute(27, "aria-selected", IsSelected(item) ? "true" : "false");
-            __builder2.AddAttribute(28, "aria-label", Text["TimeLanes_Option", LabelOf(item), DetailOf(item)]);
-            __builder2.AddAttribute(29, "aria-describedby", ReferenceEquals(item, tipped?.Item) ? _tooltip?.Id : null);
-            __builder2.AddAttribute(30, "style", StyleOf(item));
-            __builder2.AddAttribute(31, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ClickAsync(item.Key)));
-            __builder2.AddAttribute(32, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnActivate.InvokeAsync(item.Key)));
-            __builder2.SetKey(item.Key);
-            __builder2.CloseElement();
+            laneBuilder.AddAttribute(26, "data-time-count", item.Count > 1 ? item.Count.ToString(CultureInfo.CurrentCulture) : null);
+            laneBuilder.AddAttribute(27, "aria-selected", IsSelected(item) ? "true" : "false");
+            laneBuilder.AddAttribute(28, "aria-label", Text["TimeLanes_Option", LabelOf(item), DetailOf(item)]);
+            laneBuilder.AddAttribute(29, "aria-describedby", ReferenceEquals(item, tipped?.Item) ? _tooltip?.Id : null);
+            laneBuilder.AddAttribute(30, "style", StyleOf(item));
+            laneBuilder.AddAttribute(31, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ClickAsync(item.Key)));
+            laneBuilder.AddAttribute(32, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnActivate.InvokeAsync(item.Key)));
+            laneBuilder.SetKey(item.Key);
+            laneBuilder.CloseElement();
             }
 
-            __builder2.CloseElement();
-            __builder2.CloseElement();
-            __builder2.CloseElement();
+            laneBuilder.CloseElement();
+            laneBuilder.CloseElement();
+            laneBuilder.CloseElement();
             }));
             builder.CloseComponent();
 
@@ -627,7 +627,7 @@ public sealed partial class TimeLanes : ComponentBase, IAsyncDisposable
             builder.AddComponentParameter(72, "Text", tipped is { } who ? LabelOf(who.Item) : string.Empty);
             builder.AddComponentParameter(73, "Detail", tipped is { } sizes ? DetailOf(sizes.Item) : null);
             builder.AddComponentParameter(74, "Anchor", tipped is { } at ? OptionId(at.Place, at.Index) : null);
-            builder.AddComponentReferenceCapture(75, __value => _tooltip = (Tooltip?)__value);
+            builder.AddComponentReferenceCapture(75, value => _tooltip = (Tooltip?)value);
             builder.CloseComponent();
         }
 
