@@ -88,7 +88,7 @@ public sealed class TimeLanesLayout
             };
         }
 
-        var layout = new TimeLanesLayout(drawnLanes, laneOf)
+        return new TimeLanesLayout(drawnLanes, laneOf)
         {
             Ticks = hasRange ? TicksOf(from, to, zone, culture) : [],
             Zone = zone,
@@ -96,8 +96,6 @@ public sealed class TimeLanesLayout
                 ? ShareOf(at, from, to)
                 : null,
         };
-
-        return layout;
     }
 
     /// <summary>
