@@ -276,8 +276,7 @@ public sealed partial class TimeLanes : ComponentBase, IAsyncDisposable
         // A tip stays up only while the very same item object is still drawn at the place and
         // index it was taken from. If the width changes and the lane's items are grouped again,
         // the stored position no longer points at that object, and no tip is shown.
-        var tipped = _tipped is { } chosen && ReferenceEquals(DrawnAt(chosen.Place, chosen.Index), chosen.Item) ? chosen : default((int, int, TimeLanesDrawnItem)?);
-        return tipped;
+        return _tipped is { } chosen && ReferenceEquals(DrawnAt(chosen.Place, chosen.Index), chosen.Item) ? chosen : default((int, int, TimeLanesDrawnItem)?);
     }
 
     private TimeLanesDrawnItem? DrawnAt(int place, int index)
