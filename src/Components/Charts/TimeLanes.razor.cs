@@ -236,7 +236,7 @@ public sealed partial class TimeLanes : ComponentBase, IAsyncDisposable
         // the largest non-zero unit is shown, plus the next one if it is non-zero. For example, 1
         // day 3 hours 20 minutes reads as days and hours, while 2 days 0 hours 5 minutes reads as
         // days alone.
-        Span<int> parts = stackalloc int[] { (int)lasted.Days, lasted.Hours, lasted.Minutes, lasted.Seconds };
+        Span<int> parts = stackalloc int[] { lasted.Days, lasted.Hours, lasted.Minutes, lasted.Seconds };
         var start = 0;
         while (start < parts.Length && parts[start] <= 0) start++;
         // A zero or negative span leaves every part at zero or below, and it reads as zero
