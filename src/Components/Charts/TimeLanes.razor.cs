@@ -535,13 +535,13 @@ public sealed partial class TimeLanes : ComponentBase, IAsyncDisposable
                 builder.AddAttribute(55, "style", "left: " + PercentOf(tick.Share));
                 builder.CloseElement();
             }
-            if (Layout.Now is { } next)
+            if (Layout.Now is { } now)
             {
                 builder.OpenElement(56, "span");
                 builder.AddAttribute(57, "class", "time-lanes-grid-line time-lanes-grid-now");
                 builder.AddAttribute(58, "data-time-grid-line");
                 builder.AddAttribute(59, "data-time-now");
-                builder.AddAttribute(60, "style", "left: " + PercentOf(next));
+                builder.AddAttribute(60, "style", "left: " + PercentOf(now));
                 builder.CloseElement();
             }
             builder.CloseElement();
@@ -624,7 +624,7 @@ public sealed partial class TimeLanes : ComponentBase, IAsyncDisposable
             builder.OpenComponent<Tooltip>(71);
             // With nothing tipped, the tooltip gets empty text and no anchor.
             builder.AddComponentParameter(72, "Text", tipped is { } who ? LabelOf(who.Item) : string.Empty);
-            builder.AddComponentParameter(73, "Detail", tipped is { } sizes ? DetailOf(sizes.Item) : null);
+            builder.AddComponentParameter(73, "Detail", tipped is { } detailed ? DetailOf(detailed.Item) : null);
             builder.AddComponentParameter(74, "Anchor", tipped is { } at ? OptionId(at.Place, at.Index) : null);
             builder.AddComponentReferenceCapture(75, value => _tooltip = (Tooltip?)value);
             builder.CloseComponent();
