@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Jalronor.Sdk.Ui.Components.Graphs;
 
 /// <summary>
-/// The nodes and edges of a flow graph, checked and ready for a <see cref="Graph"/> to draw.
+/// The nodes and edges of a flow graph, checked and ready for a <see cref="GraphView"/> to draw.
 /// </summary>
 /// <remarks>
 /// Nodes repeated by id, edges repeated by id and edges whose ends are not nodes of the graph

@@ -2,7 +2,7 @@ using Jalronor.Sdk.Ui.Primitives.Feedback;
 
 namespace Jalronor.Sdk.Ui.Components.Graphs;
 
-/// <summary>An arrow of a <see cref="Graph"/>, from one node to another, along which the
+/// <summary>An arrow of a <see cref="GraphDrawing"/>, from one node to another, along which the
 /// work moves.</summary>
 public sealed record GraphEdge
 {
