@@ -598,7 +598,7 @@ public sealed class Tree : ComponentBase, IAsyncDisposable
         builder.AddElementReferenceCapture(13, reference => _tree = reference);
 
         builder.OpenComponent<Virtualize<TreeLine>>(14);
-        builder.AddComponentParameter(15, nameof(Virtualize<TreeLine>.Items), (ICollection<TreeLine>)rows.Lines);
+        builder.AddComponentParameter(15, nameof(Virtualize<TreeLine>.Items), rows.Lines);
         builder.AddComponentParameter(16, nameof(Virtualize<TreeLine>.ItemSize), TheRowHeight);
         builder.AddComponentParameter(17, nameof(Virtualize<TreeLine>.OverscanCount), Margin);
         builder.AddComponentParameter(18, nameof(Virtualize<TreeLine>.ItemContent), LinesOf(rows, selected));
@@ -864,7 +864,7 @@ public sealed class Tree : ComponentBase, IAsyncDisposable
             builder.AddAttribute(33, "class", "tree-node-label");
             builder.OpenComponent<MarkedText>(34);
             builder.AddComponentParameter(35, nameof(MarkedText.Text), row.Item.Label);
-            builder.AddComponentParameter(36, nameof(MarkedText.Stretch), (Range?)matches);
+            builder.AddComponentParameter(36, nameof(MarkedText.Stretch), matches);
             builder.CloseComponent();
             builder.CloseElement();
         }
@@ -883,7 +883,7 @@ public sealed class Tree : ComponentBase, IAsyncDisposable
             builder.OpenComponent<Hint>(42);
             builder.AddMultipleAttributes(43, row.Item.HintAttributes);
             builder.AddComponentParameter(44, nameof(Hint.Text), hint);
-            builder.AddComponentParameter(45, nameof(Hint.Lines), (int?)1);
+            builder.AddComponentParameter(45, nameof(Hint.Lines), 1);
             builder.AddComponentParameter(46, nameof(Hint.Tooltip), row.Item.HintTooltip);
             builder.CloseComponent();
             builder.CloseElement();
