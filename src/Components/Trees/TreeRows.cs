@@ -251,14 +251,14 @@ public sealed class TreeRows : IReadOnlyList<TreeRow>
             var leaves = new Leaves();
             foreach(var item in items)
             {
-                var empty = item.Placeholder;
+                var placeholder = item.Placeholder;
                 var uncheckable = unchecks || item.Uncheckable;         //Under an uncheckable item nothing can be ticked.
-                var node = new Node(item, parent, empty ? -1 : place, item.Children is null, uncheckable, excluded || empty);
+                var node = new Node(item, parent, placeholder ? -1 : place, item.Children is null, uncheckable, excluded || placeholder);
                 var at = Nodes.Count;
                 Nodes.Add(node);
 
                 //Placeholders take no place among the selectable items.
-                if(!empty) place++;
+                if(!placeholder) place++;
 
                 var open = item?.Children is not null && !item.Placeholder && Expanded.Contains(item.Key);
                 var index = Rows.Count;
@@ -276,14 +276,14 @@ public sealed class TreeRows : IReadOnlyList<TreeRow>
                     node.Held = below;
                     // A placeholder contributes nothing to its parent's counts, and an uncheckable
                     // branch keeps its leaves in All but zeroes its checkable counts.
-                    own = empty ? new() : under.CheckableUnless(item.Uncheckable);
+                    own = placeholder ? new() : under.CheckableUnless(item.Uncheckable);
                 }
                 else
                 {
                     var ticked = Checked?.Contains(item!.Key) ?? false;
                     // A leaf counts as one: for example a ticked, checkable leaf is (1, 1, 1, 1)
                     // and an unticked, uncheckable one is (1, 0, 0, 0).
-                    own = empty ? new() : new(1, ticked ? 1 : 0, item.Uncheckable ? 0 : 1, !item.Uncheckable && ticked ? 1 : 0);
+                    own = placeholder ? new() : new(1, ticked ? 1 : 0, item.Uncheckable ? 0 : 1, !item.Uncheckable && ticked ? 1 : 0);
                 }
 
                 //Where the subtree ends is known only now that everything under it has been added.
