@@ -499,16 +499,16 @@ public sealed class Tree : ComponentBase, IAsyncDisposable
         // The time left until the next report is allowed. With no earlier report, or once the
         // interval has passed, the report goes out now. For example, a report at t=0 with a 100 ms
         // interval and a scroll at t=30 waits 70 ms.
-        var since = _toldAt is { } at ? at + VisibleInterval - Clock.GetUtcNow() : TimeSpan.Zero;
+        var wait = _toldAt is { } at ? at + VisibleInterval - Clock.GetUtcNow() : TimeSpan.Zero;
 
-        if (since <= TimeSpan.Zero)
+        if (wait <= TimeSpan.Zero)
         {
             return TellAsync();
         }
 
         // The timer fires once, on a thread pool thread, so the report is marshalled back to the
         // renderer's context through InvokeAsync.
-        _telling = Clock.CreateTimer(_ => _ = InvokeAsync(TellDueAsync), null, since, Timeout.InfiniteTimeSpan);
+        _telling = Clock.CreateTimer(_ => _ = InvokeAsync(TellDueAsync), null, wait, Timeout.InfiniteTimeSpan);
 
         return Task.CompletedTask;
     }
@@ -598,7 +598,7 @@ public sealed class Tree : ComponentBase, IAsyncDisposable
         builder.AddElementReferenceCapture(13, reference => _tree = reference);
 
         builder.OpenComponent<Virtualize<TreeLine>>(14);
-        builder.AddComponentParameter(15, nameof(Virtualize<TreeLine>.Items), (ICollection<TreeLine>)rows.Lines);
+        builder.AddComponentParameter(15, nameof(Virtualize<TreeLine>.Items), rows.Lines);
         builder.AddComponentParameter(16, nameof(Virtualize<TreeLine>.ItemSize), TheRowHeight);
         builder.AddComponentParameter(17, nameof(Virtualize<TreeLine>.OverscanCount), Margin);
         builder.AddComponentParameter(18, nameof(Virtualize<TreeLine>.ItemContent), LinesOf(rows, selected));
@@ -864,7 +864,7 @@ public sealed class Tree : ComponentBase, IAsyncDisposable
             builder.AddAttribute(33, "class", "tree-node-label");
             builder.OpenComponent<MarkedText>(34);
             builder.AddComponentParameter(35, nameof(MarkedText.Text), row.Item.Label);
-            builder.AddComponentParameter(36, nameof(MarkedText.Stretch), (Range?)matches);
+            builder.AddComponentParameter(36, nameof(MarkedText.Stretch), matches);
             builder.CloseComponent();
             builder.CloseElement();
         }
@@ -883,7 +883,7 @@ public sealed class Tree : ComponentBase, IAsyncDisposable
             builder.OpenComponent<Hint>(42);
             builder.AddMultipleAttributes(43, row.Item.HintAttributes);
             builder.AddComponentParameter(44, nameof(Hint.Text), hint);
-            builder.AddComponentParameter(45, nameof(Hint.Lines), (int?)1);
+            builder.AddComponentParameter(45, nameof(Hint.Lines), 1);
             builder.AddComponentParameter(46, nameof(Hint.Tooltip), row.Item.HintTooltip);
             builder.CloseComponent();
             builder.CloseElement();
