@@ -160,10 +160,10 @@ internal static class TextDiff
             int previous = inserted ? diagonal + 1 : diagonal - 1;
 
             // Where the run before it ended.
-            int from0 = frontier[offset + previous];
-            int at0 = from0 - previous;
+            int previousAt = frontier[offset + previous];
+            int previousFrom = previousAt - previous;
 
-            while (at > from0 && from > at0)
+            while (at > previousAt && from > previousFrom)
             {
                 at--;
                 from--;
@@ -171,10 +171,10 @@ internal static class TextDiff
 
             // Recorded where the step began: At is the place in left, From the place in right, so
             // an insertion adds right[From] before left[At] and a removal drops left[At].
-            edits.Add(inserted ? (true, from0, at0) : (false, from0, at0));
+            edits.Add(inserted ? (true, previousAt, previousFrom) : (false, previousAt, previousFrom));
 
-            at = from0;
-            from = at0;
+            at = previousAt;
+            from = previousFrom;
         }
 
         // Collected back to front; Grouped needs them in text order.
@@ -206,7 +206,7 @@ internal static class TextDiff
             }
         }
 
-        foreach ((bool inserted0, int at, int left0) in edits)
+        foreach ((bool isInsertion, int at, int rightFrom) in edits)
         {
             // An edit that does not start where the open change ends begins a new one.
             if (from is null || at != to)
@@ -216,10 +216,10 @@ internal static class TextDiff
                 to = at;
             }
 
-            if (inserted0)
+            if (isInsertion)
             {
                 // Insertions leave the end alone, so several at one spot join one change.
-                inserted.Append(right[left0]);
+                inserted.Append(right[rightFrom]);
             }
             else
             {
