@@ -261,17 +261,17 @@ public sealed partial class ValueHints(IStringLocalizer<ValueHints> texts, TimeP
             if (!char.IsAsciiDigit(character) || index > 0 && Glues(text[index - 1])) continue;
 
             // The whole run of digits, and none glued to a version, a date or an identifier.
-            var end2 = index;
-            while (end2 < text.Length && char.IsAsciiDigit(text[end2])) end2++;
+            var digitsEnd = index;
+            while (digitsEnd < text.Length && char.IsAsciiDigit(text[digitsEnd])) digitsEnd++;
 
             // For example, under "createdAt" the number 1700000000 has 10 digits and is read as
             // seconds. A run followed by ".", "-" or a letter is skipped.
-            if ((end2 == text.Length || !Glues(text[end2])) && IsOfTime(KeyOf(scopes)) && this.EpochOf(text.AsSpan(index, end2 - index)) is { } stamp)
-                yield return stamp with { Line = line, Column = index - lineStart + 1, EndColumn = end2 - lineStart + 1 };
+            if ((digitsEnd == text.Length || !Glues(text[digitsEnd])) && IsOfTime(KeyOf(scopes)) && this.EpochOf(text.AsSpan(index, digitsEnd - index)) is { } stamp)
+                yield return stamp with { Line = line, Column = index - lineStart + 1, EndColumn = digitsEnd - lineStart + 1 };
 
             // name takes the digits, so a numeric key followed by ':' still sets the key.
-            name  = text[index..end2];
-            index = end2 - 1;
+            name  = text[index..digitsEnd];
+            index = digitsEnd - 1;
         }
     }
 
