@@ -32,11 +32,11 @@ public sealed partial class CodeEditor
 		/// <summary> Tells how many warnings there are </summary>
 		public required int Warnings { get; init; }
 		/// <summary> Works out what the window would draw for the problems </summary>
-		public static DrawnProblems Of(IReadOnlyList<CodeProblem> problems, int mostWhole)
+		public static DrawnProblems Of(IReadOnlyList<CodeProblem> problems, int mostDrawnAtOnce)
 		{
-			// Over mostWhole problems they are sorted by line, then column; a smaller list keeps
+			// Over mostDrawnAtOnce problems they are sorted by line, then column; a smaller list keeps
 			// its given order.
-			if (problems.Count > mostWhole)
+			if (problems.Count > mostDrawnAtOnce)
 			{
 				var ordered = new List<CodeProblem>();
 				ordered.AddRange(problems.OrderBy(problem => problem.Line).ThenBy(problem => problem.Column));

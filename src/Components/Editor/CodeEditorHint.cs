@@ -25,12 +25,12 @@ internal sealed record CodeEditorHint
         }).ToArray();
     }
 
-    public static CodeEditorHint[] Of(IEnumerable<CodeHint> hints, string separator, int mostWhole)
+    public static CodeEditorHint[] Of(IEnumerable<CodeHint> hints, string separator, int mostDrawnAtOnce)
     {
         var all = Of(hints, separator);
 
-        // Up to mostWhole lines keep first-appearance order; only more get sorted.
-        if (all.Length <= mostWhole) {
+        // Up to mostDrawnAtOnce lines keep first-appearance order; only more get sorted.
+        if (all.Length <= mostDrawnAtOnce) {
             return all;
         }
 
