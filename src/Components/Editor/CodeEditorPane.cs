@@ -222,12 +222,10 @@ public sealed class CodeEditorPane : ComponentBase, IDisposable
             _typed = null;
         }
 
-        var assisting = (JsonAssists, ValueHints);
-
         // Compared with the last render's flags so that turning an assist on starts it at once,
         // rather than waiting for the next keystroke.
         var turned = JsonAssists != _assists.Json || ValueHints != _assists.Values;
-        _assists = assisting;
+        _assists = (JsonAssists, ValueHints);
 
         if (!Hinting)
         {
