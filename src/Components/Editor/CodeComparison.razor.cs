@@ -52,7 +52,7 @@ public sealed class CodeComparison: ComponentBase, IAsyncDisposable {
 			return;
 		}
 
-		var module = await Scripts.InvokeAsync<IJSObjectReference>("import", "./_content/Jalronor.Sdk.Ui/Components/Editor/CodeEditor.js");
+		var module = await Scripts.InvokeAsync<IJSObjectReference>("import", CodeEditor.TheModule);
 		// Disposal may have run while the import was awaited, so the module is released and
 		// compare is skipped to keep no comparison attached after disposal.
 		if (_disposed) {
