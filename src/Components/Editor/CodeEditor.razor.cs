@@ -63,7 +63,7 @@ public sealed partial class CodeEditor : ComponentBase, IAsyncDisposable
 	private string? _toWrite;
 	private CodeLanguage _spoken;
 	private bool _locked;
-	private bool _marked;
+	private bool _markedInvalid;
 	private bool _focusWhenMade;
 	private string? _named;
 	private bool _mapped;
@@ -174,9 +174,9 @@ public sealed partial class CodeEditor : ComponentBase, IAsyncDisposable
 			_locked = ReadOnly;
 			await CallAsync("edit", _host, ReadOnly);
 		}
-		if (_marked != Invalid)
+		if (_markedInvalid != Invalid)
 		{
-			_marked = Invalid;
+			_markedInvalid = Invalid;
 			await CallAsync("mark", _host, Invalid);
 		}
 		if (!string.Equals(_named, Label, StringComparison.Ordinal))
@@ -394,7 +394,7 @@ public sealed partial class CodeEditor : ComponentBase, IAsyncDisposable
 		_toWrite = ReferenceEquals(current, given) ? null : current;
 		_spoken = Language;
 		_locked = ReadOnly;
-		_marked = Invalid;
+		_markedInvalid = Invalid;
 		_named = Label;
 		_mapped = Minimap;
 		_folding = Foldable;
