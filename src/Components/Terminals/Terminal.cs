@@ -368,17 +368,17 @@ public sealed class Terminal : ComponentBase, IAsyncDisposable
         }
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "terminal");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "terminal");
 
         // A surface with nothing on it and nobody on it: there is no role that means a terminal
         // and no name from anywhere else, so this one is both.
-        __builder.AddAttribute(2, "role", "group");
-        __builder.AddAttribute(3, "aria-label", Label);
-        __builder.AddAttribute(4, "b-fqzq055783");
-        __builder.AddElementReferenceCapture(5, __value => _host = __value);
-        __builder.CloseElement();
+        builder.AddAttribute(2, "role", "group");
+        builder.AddAttribute(3, "aria-label", Label);
+        builder.AddAttribute(4, "b-fqzq055783");
+        builder.AddElementReferenceCapture(5, value => _host = value);
+        builder.CloseElement();
     }
 }
