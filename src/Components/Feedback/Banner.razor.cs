@@ -9,12 +9,12 @@ namespace Jalronor.Sdk.Ui.Components.Feedback;
 
 /// <summary>
 /// A banner: a message standing in a page or a pane, named by what it is and toned by
-/// how serious it is (feature 8, Organ UI-Primitives). A lead text, a detail when one
+/// how serious it is. A lead text, a detail when one
 /// is owed, and the actions it is willing to take, in the charcoal register the
 /// toolbars use; a close control when the page gave it a handler, which hides it.
 /// </summary>
 /// <remarks>
-/// Three lines, the stacked form (feature 30). What the two tones are, their glyphs,
+/// Three lines, the stacked form. What the two tones are, their glyphs,
 /// which of its parts the lead sits within and the marks that way round, and the chrome
 /// that raises its corners and sets a gap are theme (Forms.css's Banners). Why
 /// something stands, and whether its close works, are the page's.
@@ -27,19 +27,19 @@ public sealed partial class Banner : ComponentBase
     [Parameter, EditorRequired]
     public required BannerKind Kind { get; set; }
 
-    /// <summary>What the banner says, drawn first. Plain text, not markup (feature 30).</summary>
+    /// <summary>What the banner says, drawn first. Plain text, not markup.</summary>
     [Parameter, EditorRequired]
     public required string Text { get; set; }
 
     /// <summary>
     /// What is beneath the lead, drawn between it and the actions, in a smaller face
-    /// (feature 30). Plain text; absent, and nothing is drawn where it would be.
+    /// Plain text; absent, and nothing is drawn where it would be.
     /// </summary>
     [Parameter]
     public string? Detail { get; set; }
 
     /// <summary>
-    /// Whether the banner and the message lay a row instead (feature 30): the glyph
+    /// Whether the banner and the message lay a row instead: the glyph
     /// beside the message, and the close with them when the kind has one. False is the
     /// stacked form, as a <see cref="ToolbarPane"/> lays a banner across a pane where
     /// the message is the banner's and the chrome below it the page's.

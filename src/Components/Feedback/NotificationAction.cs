@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Components;
 namespace Jalronor.Sdk.Ui.Components.Feedback;
 
 /// <summary>
-/// One thing a notification offers (feature 30).
+/// One thing a notification offers.
 /// </summary>
 /// <param name="Label">The label on the control, marked with the access keys like a toolbar button's.</param>
 /// <param name="Disabled">Whether the control is loaded; the notification still stands, the route simply does not want setting off.</param>

@@ -6,7 +6,7 @@ namespace Jalronor.Sdk.Ui.Components.Feedback;
 
 /// <summary>
 /// The stack of what a shell's notifications are queued to say when a host has no
-/// stack bar of its own (feature 30). Composes them, and takes those of the host as
+/// stack bar of its own. Composes them, and takes those of the host as
 /// given to it — before ahead of its own, after behind them — and tells each
 /// notification's close and expanded against whichever stack it rides in.
 /// </summary>
@@ -24,7 +24,7 @@ namespace Jalronor.Sdk.Ui.Components.Feedback;
 ///
 /// A pane cannot take notifications of its own — it cannot answer an assistive client's
 /// demand for an immediate announcement, and a person absorbed in a document misses a
-/// message that lives in a surface they are not watching (feature 30) — so it hands them
+/// message that lives in a surface they are not watching — so it hands them
 /// to the shell, one stack ordering them the way the other surfaces do.
 /// </remarks>
 public sealed partial class NotificationArea : ComponentBase, IDisposable
@@ -70,14 +70,14 @@ public sealed partial class NotificationArea : ComponentBase, IDisposable
     public string? FocusFallback { get; set; }
 
     /// <summary>
-    /// Called when a notification of the host's is asked to close (feature 30).
+    /// Called when a notification of the host's is asked to close.
     /// </summary>
     [Parameter]
     public EventCallback<string> OnCloseOther { get; set; }
 
     /// <summary>
     /// Called when a notification of the host's is asked to change whether it is
-    /// expanded (feature 30).
+    /// expanded.
     /// </summary>
     [Parameter]
     public EventCallback<NotificationExpansion> ExpandedChangedOther { get; set; }

@@ -4,8 +4,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Jalronor.Sdk.Ui.Components.Feedback;
 
 /// <summary>
-/// What a shell's notifications are queued to say, and the times they say it for
-/// (feature 30).
+/// What a shell's notifications are queued to say, and the times they say it for.
 /// </summary>
 /// <param name="time">Whatever tells the time, so a success's time is owed to a test. The host's own.</param>
 /// <param name="log">Where a failure belonging to the times goes, so the failure and what it left are heard. The null logger, when none is given.</param>
@@ -28,7 +27,7 @@ namespace Jalronor.Sdk.Ui.Components.Feedback;
 public partial class NotificationCentre(TimeProvider time, ILogger? log = null) : IDisposable
 {
     /// <summary>
-    /// How long a success runs for before it counts itself away (feature 30).
+    /// How long a success runs for before it counts itself away.
     /// </summary>
     public static readonly TimeSpan SuccessLifetime = TimeSpan.FromSeconds(5);
 
@@ -62,7 +61,7 @@ public partial class NotificationCentre(TimeProvider time, ILogger? log = null) 
         }
     }
 
-    /// <summary>Says a notification (feature 30).</summary>
+    /// <summary>Says a notification.</summary>
     /// <returns>The key the notification was recorded under, which is <paramref name="item"/>'s, or one made for it.</returns>
     public string Show(NotificationItem item)
     {
@@ -102,7 +101,7 @@ public partial class NotificationCentre(TimeProvider time, ILogger? log = null) 
         return shown.Key;
     }
 
-    /// <summary>Removes a notification (feature 30).</summary>
+    /// <summary>Removes a notification.</summary>
     public void Close(string key)
     {
         using (_gate.EnterScope())
@@ -121,7 +120,7 @@ public partial class NotificationCentre(TimeProvider time, ILogger? log = null) 
     }
 
     /// <summary>
-    /// Expands (or collapses) a notification (feature 30). A success that is expanded
+    /// Expands (or collapses) a notification. A success that is expanded
     /// stops running out; one collapsed again starts over.
     /// </summary>
     public void Expand(string key, bool expanded)
