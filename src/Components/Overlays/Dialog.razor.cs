@@ -466,7 +466,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
                 // The minimum handed to "attach" is recorded here, so the branch below sends
                 // "configure" only when it actually changes.
                 _least = (MinimumWidth, MinimumHeight);
-                var measured = await module.InvokeAsync<int[]?>("attach", shown, self, MinimumWidth, MinimumHeight, 90);
+                var measured = await module.InvokeAsync<int[]?>("attach", shown, self, MinimumWidth, MinimumHeight, DialogSizing.MaximumPercent);
                 if (measured is { Length: 2 })
                 {
                     _window = (measured[0], measured[1]);
