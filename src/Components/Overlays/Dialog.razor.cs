@@ -211,7 +211,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
     {
         // A repeat of the last measurement is dropped, so it neither schedules a redraw nor
         // replaces the window.
-        if (_window is ({ } Width, { } Height) && Width == width && Height == height)
+        if (_window is ({ } measuredWidth, { } measuredHeight) && measuredWidth == width && measuredHeight == height)
         {
             return;
         }
@@ -481,8 +481,8 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
         }
         else if (_attached is { } panel)
         {
-            var (Width, Height) = _least;
-            if (Width != MinimumWidth || Height != MinimumHeight)
+            var (leastWidth, leastHeight) = _least;
+            if (leastWidth != MinimumWidth || leastHeight != MinimumHeight)
             {
                 _least = (MinimumWidth, MinimumHeight);
                 await module.InvokeVoidAsync("configure", panel, MinimumWidth, MinimumHeight);
@@ -584,7 +584,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
         __builder.AddAttribute(17, "tabindex", "-1");
         // _panel is valid only after the first render. Every use of it is in OnAfterRenderAsync or
         // in later event handlers.
-        __builder.AddElementReferenceCapture(19, _ => { _panel = _; });
+        __builder.AddElementReferenceCapture(19, element => { _panel = element; });
         __builder.OpenElement(20, "header");
         __builder.AddAttribute(21, "class", "dialog-header");
         __builder.OpenElement(23, "h2");
