@@ -619,7 +619,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
                 {
                     __builder.OpenComponent<Jalronor.Sdk.Ui.Primitives.Actions.Help>(43);
                     __builder.AddComponentParameter(44, "Label", (string?)(Text["Dialog_Help"]));
-                    __builder.AddComponentParameter(45, "OnClick", (Microsoft.AspNetCore.Components.EventCallback)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, OnHelp)));
+                    __builder.AddComponentParameter(45, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, OnHelp));
                     __builder.CloseComponent();
                 }
                 __builder.OpenComponent<CascadingValue<OnTheHeader>>(46);
@@ -659,7 +659,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
             __builder.AddAttribute(63, "role", "separator");
             __builder.AddAttribute(64, "aria-orientation", "vertical");
             __builder.AddAttribute(65, "aria-controls", _id);
-            __builder.AddAttribute(66, "aria-label", (string?)(Text["Dialog_ResizeWidth"]));
+            __builder.AddAttribute(66, "aria-label", Text["Dialog_ResizeWidth"]);
             __builder.AddAttribute(67, "title", restoreSizeHint);
             __builder.AddAttribute(68, "aria-description", restoreSizeHint);
             __builder.CloseElement();
@@ -670,7 +670,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
             __builder.AddAttribute(74, "role", "separator");
             __builder.AddAttribute(75, "aria-orientation", "horizontal");
             __builder.AddAttribute(76, "aria-controls", _id);
-            __builder.AddAttribute(77, "aria-label", (string?)(Text["Dialog_ResizeHeight"]));
+            __builder.AddAttribute(77, "aria-label", Text["Dialog_ResizeHeight"]);
             __builder.AddAttribute(78, "title", restoreSizeHint);
             __builder.AddAttribute(79, "aria-description", restoreSizeHint);
             __builder.CloseElement();
@@ -680,7 +680,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
             __builder.AddAttribute(84, "data-edge", "se");
             __builder.AddAttribute(85, "role", "separator");
             __builder.AddAttribute(86, "aria-controls", _id);
-            __builder.AddAttribute(87, "aria-label", (string?)(Text["Dialog_Resize"]));
+            __builder.AddAttribute(87, "aria-label", Text["Dialog_Resize"]);
             __builder.AddAttribute(88, "title", restoreSizeHint);
             __builder.AddAttribute(89, "aria-description", restoreSizeHint);
             __builder.CloseElement();
