@@ -399,7 +399,7 @@ public sealed class NotificationStack : ComponentBase, IAsyncDisposable
             builder.AddComponentParameter(52, "id", drawn.Id + "-more");
             builder.AddComponentParameter(53, "Icon", "general/moreVertical");
             builder.AddComponentParameter(54, "Label", Localized["NotificationStack_More"].Value);
-            builder.AddComponentParameter(55, "Expanded", (bool?)drawn.Menu);
+            builder.AddComponentParameter(55, "Expanded", drawn.Menu);
             builder.AddComponentParameter(56, "TooltipPlacement", TooltipPlacement.BelowEnd);
             builder.AddComponentParameter(57, "OnClick", EventCallback.Factory.Create(this, () => { drawn.Menu = !drawn.Menu; }));
             builder.CloseComponent();
@@ -594,7 +594,7 @@ public sealed class NotificationStack : ComponentBase, IAsyncDisposable
             if (_menu is null || !ReferenceEquals(_menuOf, item))
             {
                 _menuOf = item;
-                _menu = [.. InMore(item).Select((link, at) => (PopupCell)new PopupLine
+                _menu = [.. InMore(item).Select((link, at) => new PopupLine
                 {
                     // Keys are positions within the overflowed links, in invariant digits so that
                     // ChooseAsync can parse them back.
