@@ -234,11 +234,10 @@ public sealed partial class NameDialog : ComponentBase, IDisposable
         {
             // The answer carries the name it was asked for. An answer for an older name then
             // leaves Validated false.
-            var answered = name;
             var error = await Task.Run(
                 () => validate(name, cancellation),
                 cancellation);
-            return new(answered, error);
+            return new(name, error);
         };
 
         if (typed)
