@@ -160,7 +160,7 @@ namespace Jalronor.Sdk.Ui.Components.Tabs
     /// first.
     private string ReachableOf()
     {
-        string closed = null;
+        string selected = null;
         foreach (var tab in Tabs)
         {
             // The focused key wins only while a tab with it is still in the list, so a closed
@@ -169,11 +169,11 @@ namespace Jalronor.Sdk.Ui.Components.Tabs
             if (_focused != null && tab.Key == _focused)
                 return _focused;
             if (tab.Key == Selected)
-                closed = Selected;
+                selected = Selected;
         }
         // With no focused or selected tab the first tab is the tab stop; an empty list gives null,
         // so no tab is reachable.
-        return closed ?? (Tabs.Count > 0 ? Tabs[0].Key : null);
+        return selected ?? (Tabs.Count > 0 ? Tabs[0].Key : null);
     }
 
     protected override void OnParametersSet()
@@ -298,9 +298,9 @@ namespace Jalronor.Sdk.Ui.Components.Tabs
         _ => null
       };
       // A tab no longer in the list has index -1, and then no move is made.
-      if (at >= 0 && next is { } choosen)
+      if (at >= 0 && next is { } chosen)
       {
-        _focused = Tabs[choosen].Key;
+        _focused = Tabs[chosen].Key;
         // The focus moves only after the next render, once the new tab has tabindex 0. Setting
         // _focused here makes that render pick it as the tab stop.
         _toFocus = _focused;

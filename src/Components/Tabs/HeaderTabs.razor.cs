@@ -220,17 +220,17 @@ public sealed class HeaderTabs : ComponentBase, IAsyncDisposable
 
         var index = IndexOf(tab.Key);
         // This is the number of tabs, not the last index.
-        var last = Tabs.Count;
+        var count = Tabs.Count;
 
         // Arrows wrap around. With 4 tabs, ArrowLeft on index 0 gives (0 - 1 + 4) % 4 = 3, and
         // ArrowRight on index 3 gives 0.
         int? going = pressed.Key switch
         {
             "Enter" => index,
-            "ArrowRight" => (index + 1) % last,
-            "ArrowLeft" => (index - 1 + last) % last,
+            "ArrowRight" => (index + 1) % count,
+            "ArrowLeft" => (index - 1 + count) % count,
             "Home" => 0,
-            "End" => last - 1,
+            "End" => count - 1,
             _ => null,
         };
         // A tab that has since left Tabs, or a key not listed above, does nothing.
