@@ -1,7 +1,7 @@
 namespace Jalronor.Sdk.Ui.Components.Overlays;
 
 /// <summary>
-/// The size of an <see cref="Overlay"/> panel, in device-independent pixels.
+/// The size of a <see cref="Dialog"/> panel, in device-independent pixels.
 /// </summary>
 public sealed record DialogSize
 {
