@@ -211,7 +211,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
     {
         // A repeat of the last measurement is dropped, so it neither schedules a redraw nor
         // replaces the window.
-        if (_window is ({ } Width, { } Height) && Width == width && Height == height)
+        if (_window is ({ } measuredWidth, { } measuredHeight) && measuredWidth == width && measuredHeight == height)
         {
             return;
         }
@@ -466,7 +466,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
                 // The minimum handed to "attach" is recorded here, so the branch below sends
                 // "configure" only when it actually changes.
                 _least = (MinimumWidth, MinimumHeight);
-                var measured = await module.InvokeAsync<int[]?>("attach", shown, self, MinimumWidth, MinimumHeight, 90);
+                var measured = await module.InvokeAsync<int[]?>("attach", shown, self, MinimumWidth, MinimumHeight, DialogSizing.MaximumPercent);
                 if (measured is { Length: 2 })
                 {
                     _window = (measured[0], measured[1]);
@@ -481,8 +481,8 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
         }
         else if (_attached is { } panel)
         {
-            var (Width, Height) = _least;
-            if (Width != MinimumWidth || Height != MinimumHeight)
+            var (leastWidth, leastHeight) = _least;
+            if (leastWidth != MinimumWidth || leastHeight != MinimumHeight)
             {
                 _least = (MinimumWidth, MinimumHeight);
                 await module.InvokeVoidAsync("configure", panel, MinimumWidth, MinimumHeight);
@@ -584,7 +584,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
         __builder.AddAttribute(17, "tabindex", "-1");
         // _panel is valid only after the first render. Every use of it is in OnAfterRenderAsync or
         // in later event handlers.
-        __builder.AddElementReferenceCapture(19, _ => { _panel = _; });
+        __builder.AddElementReferenceCapture(19, element => { _panel = element; });
         __builder.OpenElement(20, "header");
         __builder.AddAttribute(21, "class", "dialog-header");
         __builder.OpenElement(23, "h2");
@@ -619,7 +619,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
                 {
                     __builder.OpenComponent<Jalronor.Sdk.Ui.Primitives.Actions.Help>(43);
                     __builder.AddComponentParameter(44, "Label", (string?)(Text["Dialog_Help"]));
-                    __builder.AddComponentParameter(45, "OnClick", (Microsoft.AspNetCore.Components.EventCallback)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, OnHelp)));
+                    __builder.AddComponentParameter(45, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, OnHelp));
                     __builder.CloseComponent();
                 }
                 __builder.OpenComponent<CascadingValue<OnTheHeader>>(46);
@@ -659,7 +659,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
             __builder.AddAttribute(63, "role", "separator");
             __builder.AddAttribute(64, "aria-orientation", "vertical");
             __builder.AddAttribute(65, "aria-controls", _id);
-            __builder.AddAttribute(66, "aria-label", (string?)(Text["Dialog_ResizeWidth"]));
+            __builder.AddAttribute(66, "aria-label", Text["Dialog_ResizeWidth"]);
             __builder.AddAttribute(67, "title", restoreSizeHint);
             __builder.AddAttribute(68, "aria-description", restoreSizeHint);
             __builder.CloseElement();
@@ -670,7 +670,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
             __builder.AddAttribute(74, "role", "separator");
             __builder.AddAttribute(75, "aria-orientation", "horizontal");
             __builder.AddAttribute(76, "aria-controls", _id);
-            __builder.AddAttribute(77, "aria-label", (string?)(Text["Dialog_ResizeHeight"]));
+            __builder.AddAttribute(77, "aria-label", Text["Dialog_ResizeHeight"]);
             __builder.AddAttribute(78, "title", restoreSizeHint);
             __builder.AddAttribute(79, "aria-description", restoreSizeHint);
             __builder.CloseElement();
@@ -680,7 +680,7 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
             __builder.AddAttribute(84, "data-edge", "se");
             __builder.AddAttribute(85, "role", "separator");
             __builder.AddAttribute(86, "aria-controls", _id);
-            __builder.AddAttribute(87, "aria-label", (string?)(Text["Dialog_Resize"]));
+            __builder.AddAttribute(87, "aria-label", Text["Dialog_Resize"]);
             __builder.AddAttribute(88, "title", restoreSizeHint);
             __builder.AddAttribute(89, "aria-description", restoreSizeHint);
             __builder.CloseElement();
