@@ -5,7 +5,7 @@ using Microsoft.JSInterop;
 namespace Jalronor.Sdk.Ui.Components.Forms;
 
 /// <summary>
-/// One field, one label, with the content behind it, in Organ 5.2: the label now
+/// One field, one label, with the content behind it: the label now
 /// owns its row, on a column grid that holds the label and the control at one
 /// width each and lets longer markup run down, so there is no column left for a
 /// group to compute. The pair is the vertical unit, spread over the full width a

@@ -9,10 +9,9 @@ namespace Jalronor.Sdk.Ui.Components.Forms;
 /// <remarks>
 /// The pane filters over it. What counts as a match, how that is counted, and what a
 /// response from the engine looks like once it arrives belong amongst themselves; a
-/// vocabulary alone keeps the fault distance where the two do not meet it (feature 30
-/// decision 3).
+/// vocabulary alone keeps the fault distance where the two do not meet it.
 ///
-/// Regex rules with nothing in them (decision 6). Filtering nothing and matching nothing
+/// Regex rules with nothing in them. Filtering nothing and matching nothing
 /// are not one state: a blank query filters nothing and counts nothing, where every line
 /// is a match for a pattern that holds nothing.
 /// </remarks>
