@@ -1360,7 +1360,7 @@ public sealed partial class KeyValueTable : ComponentBase, IAsyncDisposable
     /// <summary>
     /// <paramref name="typed"/>, cut to 500 characters.
     /// </summary>
-    private static string Described(string typed) => typed.Length > 500 ? typed[..500] : typed;
+    private static string Described(string typed) => typed.Length > KeyValueRow.DescriptionLength ? typed[..KeyValueRow.DescriptionLength] : typed;
 
     /// <summary>
     /// Switches to editing the rows as text.
