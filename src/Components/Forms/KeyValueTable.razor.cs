@@ -606,31 +606,31 @@ public sealed partial class KeyValueTable : ComponentBase, IAsyncDisposable
         // key match. Ordinary keys are their index, so the same count always gives the same keys.
         var replaceable = lines.Length == _lines.Length && _lineRows.Count == _lines.Length && fixedCount == _fixedCount;
 
-        for (var before = 0; before < fixedCount; before++)
+        for (var i = 0; i < fixedCount; i++)
         {
-            var fixedLine = FixedLine(before, shownFixed[before]);
+            var fixedLine = FixedLine(i, shownFixed[i]);
             // Fixed keys carry the row's own Key. A different fixed row at the same place changes
             // the key and forces the rows to be built anew.
-            replaceable = replaceable && string.Equals(fixedLine.Key, _lines[before].Key, StringComparison.Ordinal);
+            replaceable = replaceable && string.Equals(fixedLine.Key, _lines[i].Key, StringComparison.Ordinal);
 
             // Kept while nothing in it differs.
 
-            lines[before] = !anew && before < _lines.Length && _lines[before] == fixedLine ? _lines[before] : fixedLine;
+            lines[i] = !anew && i < _lines.Length && _lines[i] == fixedLine ? _lines[i] : fixedLine;
         }
 
         var files = 0;
 
-        for (var before = 0; before < total - fixedCount; before++)
+        for (var i = 0; i < total - fixedCount; i++)
         {
-            var row = before < shown.Count ? shown[before] : null;
+            var row = i < shown.Count ? shown[i] : null;
 
             if (row?.Kind == KeyValueRowKind.File)
             {
                 files++;
             }
 
-            var line = Line(before, row, shown.Count);
-            var at = fixedCount + before;
+            var line = Line(i, row, shown.Count);
+            var at = fixedCount + i;
             lines[at] = !anew && at < _lines.Length && _lines[at] == line ? _lines[at] : line;
         }
 
@@ -1556,12 +1556,12 @@ public sealed partial class KeyValueTable : ComponentBase, IAsyncDisposable
 
         // The owner's dialog may take any time. The row is found again by Where, since rows can
         // move or vanish meanwhile, and a cancelled choice or a disposed table changes nothing.
-        if (path is null || _disposed || Where(row, at) is not { } telling)
+        if (path is null || _disposed || Where(row, at) is not { } place)
         {
             return;
         }
 
-        await ChangeAsync(telling, current => current with { Kind = KeyValueRowKind.File, Value = path });
+        await ChangeAsync(place, current => current with { Kind = KeyValueRowKind.File, Value = path });
     }
 
     /// <summary>
@@ -1944,13 +1944,13 @@ public sealed partial class KeyValueTable : ComponentBase, IAsyncDisposable
                       && each.Text.Contains(typed, StringComparison.OrdinalIgnoreCase)
                 select each;
 
-            var shorter =
+            var ordered =
                 from each in matching.Concat(containing)
                 orderby taken.Contains(each.Text) // Any not taken first, in order otherwise.
                 select each;
 
-            var shortest = shorter.Take(MostSuggestions);
-            IReadOnlyList<PopupCell> lines = [..shortest.Select(
+            var listed = ordered.Take(MostSuggestions);
+            IReadOnlyList<PopupCell> lines = [..listed.Select(
                 each => new PopupLine
                 {
                     Key = each.Text,
