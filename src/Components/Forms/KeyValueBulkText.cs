@@ -44,23 +44,23 @@ public static class KeyValueBulkText
         // Windows line ends reads the same.
         foreach (var line in text.Split('\n'))
         {
-            var at = line.Trim();
+            var pair = line.Trim();
 
-            if (at.Length is 0)
+            if (pair.Length is 0)
                 continue;
 
             // The marker is tested after the trim, so an indented `//a: b` is still a disabled
             // pair.
-            var enabled = !at.StartsWith(Off, StringComparison.Ordinal);
+            var enabled = !pair.StartsWith(Off, StringComparison.Ordinal);
 
             if (!enabled)
-                at = at[Off.Length..];
+                pair = pair[Off.Length..];
 
-            var colon = at.IndexOf(':', StringComparison.Ordinal);
+            var colon = pair.IndexOf(':', StringComparison.Ordinal);
             // A line with no colon is a name with an empty value, which Write gives back without
             // the colon.
-            var name = (colon < 0 ? at : at[..colon]).Trim();
-            var value = colon < 0 ? string.Empty : at[(colon + 1)..].Trim();
+            var name = (colon < 0 ? pair : pair[..colon]).Trim();
+            var value = colon < 0 ? string.Empty : pair[(colon + 1)..].Trim();
 
             rows.Add(new KeyValueRow
             {
