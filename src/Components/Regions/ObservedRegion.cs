@@ -132,10 +132,10 @@ public sealed class ObservedRegion<T> : ComponentBase, IDisposable
         var reObserve = !ReferenceEquals(State, _observed);
         // Tick settings are compared against those of the previous set; the first set always
         // counts as changed, so a tick starts whenever Refresh, Every and Visible allow.
-        var retick = _set && Refresh == _refresh
+        var sameTick = _set && Refresh == _refresh
             && Every == _every && Visible == _visible;
         _parametersChanged =
-            reObserve || !retick || !ReferenceEquals(ChildContent, _content) || Interval != _interval;
+            reObserve || !sameTick || !ReferenceEquals(ChildContent, _content) || Interval != _interval;
 
         _set = true;
         _content = ChildContent;
@@ -148,7 +148,7 @@ public sealed class ObservedRegion<T> : ComponentBase, IDisposable
             Observe(State);
         // Any tick change stops the old cycle first, cancelling its token so an in-flight read
         // neither sets its value nor rearms.
-        if (!retick)
+        if (!sameTick)
             lock (_gate)
             {
                 StopTicking();
