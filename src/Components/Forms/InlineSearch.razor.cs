@@ -296,9 +296,7 @@ public sealed class InlineSearch : ComponentBase, IAsyncDisposable
             builder.OpenComponent<ToolbarButton>(12);
             builder.AddComponentParameter(13, "Icon", Replacing ? "general/chevronDown" : "general/chevronRight");
             builder.AddComponentParameter(14, "Label", Text["InlineSearch_ToggleReplace"].Value);
-            // Cast to a nullable bool so the button gets the type its parameter takes; a plain
-            // bool would not match it.
-            builder.AddComponentParameter(15, "Expanded", (bool?)Replacing);
+            builder.AddComponentParameter(15, "Expanded", Replacing);
             builder.AddComponentParameter(16, "OnClick", EventCallback.Factory.Create(this, ToggleReplacingAsync));
             builder.CloseComponent();
             builder.CloseElement();
@@ -363,7 +361,7 @@ public sealed class InlineSearch : ComponentBase, IAsyncDisposable
             builder.OpenComponent<ToolbarButton>(58);
             builder.AddComponentParameter(59, "Icon", "general/filter");
             builder.AddComponentParameter(60, "Label", Text["InlineSearch_Filter"].Value);
-            builder.AddComponentParameter(61, "Toggled", (bool?)Filtered);
+            builder.AddComponentParameter(61, "Toggled", Filtered);
             builder.AddComponentParameter(62, "OnClick", EventCallback.Factory.Create(this, ToggleFilterAsync));
             builder.CloseComponent();
         }
