@@ -166,11 +166,11 @@ public sealed class HeaderChoice : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<HeaderDropdown>(0);
-        __builder.AddComponentParameter(1, "Id", (string?)_id);
-        __builder.AddComponentParameter(2, "Label", (string?)Label);
-        __builder.AddComponentParameter(3, "Icon", (string?)Icon);
-        __builder.AddComponentParameter(4, "Expanded", (bool)_open);
-        __builder.AddComponentParameter(5, "OnClick", (EventCallback)EventCallback.Factory.Create(this, Toggle));
+        __builder.AddComponentParameter(1, "Id", _id);
+        __builder.AddComponentParameter(2, "Label", Label);
+        __builder.AddComponentParameter(3, "Icon", Icon);
+        __builder.AddComponentParameter(4, "Expanded", _open);
+        __builder.AddComponentParameter(5, "OnClick", EventCallback.Factory.Create(this, Toggle));
         // The popup only renders once the mark has been clicked. That is after the first render,
         // and so after this capture has run.
         __builder.AddComponentReferenceCapture(6, __value => { _dropdown = (HeaderDropdown)__value; });
@@ -180,19 +180,19 @@ public sealed class HeaderChoice : ComponentBase
         if (_open)
         {
             __builder.OpenComponent<HeaderChoicePopup>(7);
-            __builder.AddComponentParameter(8, "Title", (string?)Title);
-            __builder.AddComponentParameter(9, "Options", (object?)Options);
-            __builder.AddComponentParameter(10, "Selected", (string?)Selected);
-            __builder.AddComponentParameter(11, "SelectedChanged", (EventCallback<string?>)EventCallback.Factory.Create<string?>(this, SelectedChanged));
-            __builder.AddComponentParameter(12, "NoneLabel", (string?)NoneLabel);
-            __builder.AddComponentParameter(13, "Partial", (bool)Partial);
-            __builder.AddComponentParameter(14, "PartialHint", (string?)PartialHint);
-            __builder.AddComponentParameter(15, "ManageLabel", (string?)ManageLabel);
-            __builder.AddComponentParameter(16, "OnManage", (EventCallback)EventCallback.Factory.Create(this, OnManage));
-            __builder.AddComponentParameter(17, "Search", (Func<string, CancellationToken, Task<OptionSearchResult>>?)Search);
-            __builder.AddComponentParameter(18, "Origin", (object?)PopupOrigin.Beside(_id));
-            __builder.AddComponentParameter(19, "Trigger", (ElementReference?)_dropdown?.Element);
-            __builder.AddComponentParameter(20, "OnClose", (EventCallback)EventCallback.Factory.Create(this, Close));
+            __builder.AddComponentParameter(8, "Title", Title);
+            __builder.AddComponentParameter(9, "Options", Options);
+            __builder.AddComponentParameter(10, "Selected", Selected);
+            __builder.AddComponentParameter(11, "SelectedChanged", EventCallback.Factory.Create<string?>(this, SelectedChanged));
+            __builder.AddComponentParameter(12, "NoneLabel", NoneLabel);
+            __builder.AddComponentParameter(13, "Partial", Partial);
+            __builder.AddComponentParameter(14, "PartialHint", PartialHint);
+            __builder.AddComponentParameter(15, "ManageLabel", ManageLabel);
+            __builder.AddComponentParameter(16, "OnManage", EventCallback.Factory.Create(this, OnManage));
+            __builder.AddComponentParameter(17, "Search", Search);
+            __builder.AddComponentParameter(18, "Origin", PopupOrigin.Beside(_id));
+            __builder.AddComponentParameter(19, "Trigger", _dropdown?.Element);
+            __builder.AddComponentParameter(20, "OnClose", EventCallback.Factory.Create(this, Close));
             __builder.CloseComponent();
         }
     }

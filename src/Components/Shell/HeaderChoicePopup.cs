@@ -328,17 +328,17 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<Popup>(0);
-        __builder.AddComponentParameter(1, "Cells", (IReadOnlyList<PopupCell>)_cells);
-        __builder.AddComponentParameter(2, "Label", (string?)Title);
-        __builder.AddComponentParameter(3, "Role", (PopupRole)PopupRole.Listbox);
+        __builder.AddComponentParameter(1, "Cells", _cells);
+        __builder.AddComponentParameter(2, "Label", Title);
+        __builder.AddComponentParameter(3, "Role", PopupRole.Listbox);
         __builder.AddComponentParameter(4, "Width", "var(--space-popup-projects-width)");
-        __builder.AddComponentParameter(5, "Origin", (PopupOrigin)Origin);
-        __builder.AddComponentParameter(6, "Trigger", (ElementReference?)Trigger);
-        __builder.AddComponentParameter(7, "Search", (string?)_search);
-        __builder.AddComponentParameter(8, "Busy", (bool)_searching);
-        __builder.AddComponentParameter(9, "SearchChanged", (EventCallback<string>)EventCallback.Factory.Create<string>(this, Find));
-        __builder.AddComponentParameter(10, "OnChoose", (EventCallback<string>)EventCallback.Factory.Create<string>(this, ChooseAsync));
-        __builder.AddComponentParameter(11, "OnClose", (EventCallback)EventCallback.Factory.Create(this, OnClose));
+        __builder.AddComponentParameter(5, "Origin", Origin);
+        __builder.AddComponentParameter(6, "Trigger", Trigger);
+        __builder.AddComponentParameter(7, "Search", _search);
+        __builder.AddComponentParameter(8, "Busy", _searching);
+        __builder.AddComponentParameter(9, "SearchChanged", EventCallback.Factory.Create<string>(this, Find));
+        __builder.AddComponentParameter(10, "OnChoose", EventCallback.Factory.Create<string>(this, ChooseAsync));
+        __builder.AddComponentParameter(11, "OnClose", EventCallback.Factory.Create(this, OnClose));
         __builder.CloseComponent();
     }
 }
