@@ -168,10 +168,10 @@ public sealed partial class FloatingToolWindow : IAsyncDisposable
         // Other keys pressed with Alt are ignored.
         if (right == 0 && down == 0)
             return Task.CompletedTask;
-        var bounced = args.ShiftKey
+        var moved = args.ShiftKey
             ? bounds with { Width = bounds.Width + right, Height = bounds.Height + down }
             : bounds with { X = bounds.X + right, Y = bounds.Y + down };
-        var placed = Inside(bounced);
+        var placed = Inside(moved);
         // Record equality skips OnPlace when clamping leaves the bounds as they were, for example
         // at an edge.
         return placed == bounds ? Task.CompletedTask : OnPlace.InvokeAsync(placed);

@@ -142,7 +142,7 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
 
         // This is true only on a later call whose list is not the one the key index was built
         // from. The first call has nothing to redo.
-        var problem = _madeOf is not null && !ReferenceEquals(_indexed, Options);
+        var relisted = _madeOf is not null && !ReferenceEquals(_indexed, Options);
         _madeOf = made;
         if (!ReferenceEquals(_indexed, Options))
         {
@@ -154,7 +154,7 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
         // A query that is running or answered is asked again at once against the new list. Until
         // the new answer comes, the old matches are mapped through the new list and any key it
         // lacks is dropped.
-        if (problem && (_found is not null || _searching) && _search.Trim() is { Length: > 0 } sought)
+        if (relisted && (_found is not null || _searching) && _search.Trim() is { Length: > 0 } sought)
         {
             _searching = true;
             Searches.NowAsync(Search ?? SearchTheOptionsAsync, sought);
@@ -187,16 +187,16 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
         }
 
         // Whether the Selected option is among the shown rows. If not, the none row is checked.
-        var kept = false;
+        var selectedShown = false;
         var shown = new List<PopupCell>();
         foreach (var option in Kept())
         {
-            var recorded = option.Key == Selected;
-            kept |= recorded;
+            var selected = option.Key == Selected;
+            selectedShown |= selected;
             shown.Add(new PopupLine
             {
                 Key = OptionPrefix + option.Key, Value = option.Key, Label = option.Label,
-                Checked = recorded
+                Checked = selected
             });
         }
 
@@ -204,7 +204,7 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
         // not-found note in its place.
         if (NoneLabel is not null && !searched)
         {
-            cells.Add(new PopupLine { Key = NoneLine, Label = NoneLabel, Checked = !kept });
+            cells.Add(new PopupLine { Key = NoneLine, Label = NoneLabel, Checked = !selectedShown });
         }
 
         if (searched && shown.Count == 0)

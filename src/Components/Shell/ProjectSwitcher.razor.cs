@@ -87,8 +87,8 @@ public sealed partial class ProjectSwitcher : ComponentBase
     /// While a project opens, the trigger shows a localized "opening" text with the name of that
     /// project instead of the current name.
     /// </summary>
-    private string Label => Opening is { } file
-        ? Text["ProjectSwitcher_Opening", file]
+    private string Label => Opening is { } project
+        ? Text["ProjectSwitcher_Opening", project]
         : Name;
 
     private async Task ToggleAsync()

@@ -100,16 +100,16 @@ public sealed partial class ProjectsPopup : IDisposable
     protected override void OnParametersSet()
     {
         // The cells are remade only when something they read has changed.
-        var agreed = (Projects, Current, Title, CloseLabel, NotFoundText, CreateLabel, Creates, OnOpenInNewTab.HasDelegate);
+        var made = (Projects, Current, Title, CloseLabel, NotFoundText, CreateLabel, Creates, OnOpenInNewTab.HasDelegate);
         // The tuple compares by value, so a render that hands over the same list instance, labels
         // and wiring keeps the cells. A list with equal contents but a new instance still counts
         // as a change.
-        if (Equals(_madeOf, agreed))
+        if (Equals(_madeOf, made))
         {
             return;
         }
 
-        _madeOf = agreed;
+        _madeOf = made;
         // The key index and the running search belong to one list instance. A new instance drops
         // the index so it is rebuilt from the new entries.
         if (!ReferenceEquals(_indexed, Projects))
@@ -161,7 +161,7 @@ public sealed partial class ProjectsPopup : IDisposable
         var projects = ByKey();
         var actions = Actions;
         var cells = new List<PopupCell>(found.Matches.Count);
-        string? fell = null;
+        string? lastGroup = null;
         foreach (var match in found.Matches)
         {
             // A match whose key is no longer among the projects is dropped rather than shown. This
@@ -174,21 +174,21 @@ public sealed partial class ProjectsPopup : IDisposable
             // A label is added only where the group changes from the previous match. For groups A,
             // A, B, then A, there are three labels, because a group that returns is labelled
             // again.
-            if (match.Group is { } group && group != fell)
+            if (match.Group is { } group && group != lastGroup)
             {
                 cells.Add(new PopupSeparator { Text = group });
             }
             // A match with no group also resets the tracker. A later grouped match after it
             // therefore shows its label again.
-            fell = match.Group;
+            lastGroup = match.Group;
             cells.Add(LineOf(project, actions));
         }
 
-        var unchanged = found.Text;
+        var sought = found.Text;
         // The offer to create the searched text replaces the plain create line, so at most one
         // create line ever appears. It is made only when something was typed and nothing listed
         // survived.
-        var proposal = Creates && cells.Count == 0 && unchanged.Length > 0;
+        var proposal = Creates && cells.Count == 0 && sought.Length > 0;
         // The spare capacity covers the header, search field, proposal or note, separator, create
         // line and close line.
         var made = new List<PopupCell>(cells.Count + 6)
@@ -198,7 +198,7 @@ public sealed partial class ProjectsPopup : IDisposable
         };
         if (proposal)
         {
-            made.Add(CreateLineOf(CreateSoughtLine, Text["ProjectsPopup_CreateSought", unchanged]));
+            made.Add(CreateLineOf(CreateSoughtLine, Text["ProjectsPopup_CreateSought", sought]));
         }
         if (cells.Count == 0)
         {
@@ -264,7 +264,7 @@ public sealed partial class ProjectsPopup : IDisposable
     {
         // Key equality here is ordinal, matching the ordinal index, so Current must use exactly
         // the same key.
-        var checked_ = project.Open || project.Key == Current;
+        var isChecked = project.Open || project.Key == Current;
         return new PopupProject
         {
             Key = ProjectPrefix + project.Key,
@@ -273,9 +273,9 @@ public sealed partial class ProjectsPopup : IDisposable
             Color = project.Color,
             Path = project.Detail,
             Favorite = project.Favorite,
-            Checked = checked_,
+            Checked = isChecked,
             // A checked project carries no actions.
-            Actions = checked_ ? null : actions
+            Actions = isChecked ? null : actions
         };
     }
 
