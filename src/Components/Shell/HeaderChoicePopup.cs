@@ -174,7 +174,7 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
     private string _search = string.Empty;
     private List<PopupCell> Made()
     {
-        var searched = _found is { Text.Length: > 0 } answers;
+        var searched = _found is { Text.Length: > 0 };
         var cells = new List<PopupCell>();
         if (Searchable)
         {
