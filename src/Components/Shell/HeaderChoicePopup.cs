@@ -142,7 +142,7 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
 
         // This is true only on a later call whose list is not the one the key index was built
         // from. The first call has nothing to redo.
-        var problem = _madeOf is not null && !ReferenceEquals(_indexed, Options);
+        var relisted = _madeOf is not null && !ReferenceEquals(_indexed, Options);
         _madeOf = made;
         if (!ReferenceEquals(_indexed, Options))
         {
@@ -154,7 +154,7 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
         // A query that is running or answered is asked again at once against the new list. Until
         // the new answer comes, the old matches are mapped through the new list and any key it
         // lacks is dropped.
-        if (problem && (_found is not null || _searching) && _search.Trim() is { Length: > 0 } sought)
+        if (relisted && (_found is not null || _searching) && _search.Trim() is { Length: > 0 } sought)
         {
             _searching = true;
             Searches.NowAsync(Search ?? SearchTheOptionsAsync, sought);
@@ -174,7 +174,7 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
     private string _search = string.Empty;
     private List<PopupCell> Made()
     {
-        var searched = _found is { Text.Length: > 0 } answers;
+        var searched = _found is { Text.Length: > 0 };
         var cells = new List<PopupCell>();
         if (Searchable)
         {
@@ -187,16 +187,16 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
         }
 
         // Whether the Selected option is among the shown rows. If not, the none row is checked.
-        var kept = false;
+        var selectedShown = false;
         var shown = new List<PopupCell>();
         foreach (var option in Kept())
         {
-            var recorded = option.Key == Selected;
-            kept |= recorded;
+            var selected = option.Key == Selected;
+            selectedShown |= selected;
             shown.Add(new PopupLine
             {
                 Key = OptionPrefix + option.Key, Value = option.Key, Label = option.Label,
-                Checked = recorded
+                Checked = selected
             });
         }
 
@@ -204,7 +204,7 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
         // not-found note in its place.
         if (NoneLabel is not null && !searched)
         {
-            cells.Add(new PopupLine { Key = NoneLine, Label = NoneLabel, Checked = !kept });
+            cells.Add(new PopupLine { Key = NoneLine, Label = NoneLabel, Checked = !selectedShown });
         }
 
         if (searched && shown.Count == 0)
@@ -328,17 +328,17 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<Popup>(0);
-        __builder.AddComponentParameter(1, "Cells", (IReadOnlyList<PopupCell>)_cells);
-        __builder.AddComponentParameter(2, "Label", (string?)Title);
-        __builder.AddComponentParameter(3, "Role", (PopupRole)PopupRole.Listbox);
+        __builder.AddComponentParameter(1, "Cells", _cells);
+        __builder.AddComponentParameter(2, "Label", Title);
+        __builder.AddComponentParameter(3, "Role", PopupRole.Listbox);
         __builder.AddComponentParameter(4, "Width", "var(--space-popup-projects-width)");
-        __builder.AddComponentParameter(5, "Origin", (PopupOrigin)Origin);
-        __builder.AddComponentParameter(6, "Trigger", (ElementReference?)Trigger);
-        __builder.AddComponentParameter(7, "Search", (string?)_search);
-        __builder.AddComponentParameter(8, "Busy", (bool)_searching);
-        __builder.AddComponentParameter(9, "SearchChanged", (EventCallback<string>)EventCallback.Factory.Create<string>(this, Find));
-        __builder.AddComponentParameter(10, "OnChoose", (EventCallback<string>)EventCallback.Factory.Create<string>(this, ChooseAsync));
-        __builder.AddComponentParameter(11, "OnClose", (EventCallback)EventCallback.Factory.Create(this, OnClose));
+        __builder.AddComponentParameter(5, "Origin", Origin);
+        __builder.AddComponentParameter(6, "Trigger", Trigger);
+        __builder.AddComponentParameter(7, "Search", _search);
+        __builder.AddComponentParameter(8, "Busy", _searching);
+        __builder.AddComponentParameter(9, "SearchChanged", EventCallback.Factory.Create<string>(this, Find));
+        __builder.AddComponentParameter(10, "OnChoose", EventCallback.Factory.Create<string>(this, ChooseAsync));
+        __builder.AddComponentParameter(11, "OnClose", EventCallback.Factory.Create(this, OnClose));
         __builder.CloseComponent();
     }
 }
