@@ -555,137 +555,137 @@ public sealed class Dialog : ComponentBase, IAsyncDisposable
     /// <summary>What the panel may be given: the size asked for, kept within the minimum and, once it is known, the window.</summary>
     private DialogSize Fitted(DialogSize size) => DialogSizing.Fitted(size, MinimumWidth, MinimumHeight, _window);
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "dialog-backdrop");
-        __builder.AddAttribute(2, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, PressAsync));
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "dialog-backdrop");
+        builder.AddAttribute(2, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, PressAsync));
         // Key presses stop here, so Escape and the resize shortcuts are not also handled by the
         // page beneath the modal.
-        __builder.AddEventStopPropagationAttribute(3, "onkeydown", true);
+        builder.AddEventStopPropagationAttribute(3, "onkeydown", true);
         if (CancelledByAClickOutside)
         {
-            __builder.OpenElement(5, "div");
-            __builder.AddAttribute(6, "class", "dialog-scrim");
-            __builder.AddAttribute(7, "aria-hidden", "true");
+            builder.OpenElement(5, "div");
+            builder.AddAttribute(6, "class", "dialog-scrim");
+            builder.AddAttribute(7, "aria-hidden", "true");
             // The scrim only exists while CancelledByAClickOutside is on. Clicks on the panel
             // itself never reach it.
-            __builder.AddAttribute(8, "onclick", OnCancel);
-            __builder.CloseElement();
+            builder.AddAttribute(8, "onclick", OnCancel);
+            builder.CloseElement();
         }
 
-        __builder.OpenElement(10, "section");
-        __builder.AddAttribute(11, "id", _id);
-        __builder.AddAttribute(12, "class", Classes);
-        __builder.AddAttribute(13, "style", Style);
-        __builder.AddAttribute(14, "role", "dialog");
-        __builder.AddAttribute(15, "aria-modal", "true");
-        __builder.AddAttribute(16, "aria-labelledby", TitleId);
-        __builder.AddAttribute(17, "tabindex", "-1");
+        builder.OpenElement(10, "section");
+        builder.AddAttribute(11, "id", _id);
+        builder.AddAttribute(12, "class", Classes);
+        builder.AddAttribute(13, "style", Style);
+        builder.AddAttribute(14, "role", "dialog");
+        builder.AddAttribute(15, "aria-modal", "true");
+        builder.AddAttribute(16, "aria-labelledby", TitleId);
+        builder.AddAttribute(17, "tabindex", "-1");
         // _panel is valid only after the first render. Every use of it is in OnAfterRenderAsync or
         // in later event handlers.
-        __builder.AddElementReferenceCapture(19, element => { _panel = element; });
-        __builder.OpenElement(20, "header");
-        __builder.AddAttribute(21, "class", "dialog-header");
-        __builder.OpenElement(23, "h2");
-        __builder.AddAttribute(24, "class", "dialog-title");
-        __builder.AddAttribute(25, "id", TitleId);
-        __builder.AddContent(27, Title);
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(28, "\n        ");
-        __builder.OpenElement(29, "div");
-        __builder.AddAttribute(30, "class", "dialog-content");
-        __builder.OpenComponent<CascadingValue<OnTheHeader>>(32);
+        builder.AddElementReferenceCapture(19, element => { _panel = element; });
+        builder.OpenElement(20, "header");
+        builder.AddAttribute(21, "class", "dialog-header");
+        builder.OpenElement(23, "h2");
+        builder.AddAttribute(24, "class", "dialog-title");
+        builder.AddAttribute(25, "id", TitleId);
+        builder.AddContent(27, Title);
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(28, "\n        ");
+        builder.OpenElement(29, "div");
+        builder.AddAttribute(30, "class", "dialog-content");
+        builder.OpenComponent<CascadingValue<OnTheHeader>>(32);
         // Content inside the dialog is told that it sits in a window rather than a page header.
         // IsFixed holds because this value never changes.
-        __builder.AddComponentParameter(33, "Value", OnTheHeader.Window);
-        __builder.AddComponentParameter(34, "IsFixed", true);
-        __builder.AddComponentParameter(35, "ChildContent", (RenderFragment)(__builder2 =>
+        builder.AddComponentParameter(33, "Value", OnTheHeader.Window);
+        builder.AddComponentParameter(34, "IsFixed", true);
+        builder.AddComponentParameter(35, "ChildContent", (RenderFragment)(content =>
         {
-            __builder2.AddContent(36, ChildContent);
+            content.AddContent(36, ChildContent);
         }));
-        __builder.CloseComponent();
-        __builder.CloseElement();
+        builder.CloseComponent();
+        builder.CloseElement();
         if (HasAFooter)
         {
-            __builder.OpenElement(37, "footer");
-            __builder.AddAttribute(38, "class", "dialog-footer");
+            builder.OpenElement(37, "footer");
+            builder.AddAttribute(38, "class", "dialog-footer");
             if (OnHelp.HasDelegate || FooterStart != null)
             {
-                __builder.OpenElement(40, "div");
-                __builder.AddAttribute(41, "class", "dialog-footer-start");
+                builder.OpenElement(40, "div");
+                builder.AddAttribute(41, "class", "dialog-footer-start");
                 if (OnHelp.HasDelegate)
                 {
-                    __builder.OpenComponent<Jalronor.Sdk.Ui.Primitives.Actions.Help>(43);
-                    __builder.AddComponentParameter(44, "Label", (string?)(Text["Dialog_Help"]));
-                    __builder.AddComponentParameter(45, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, OnHelp));
-                    __builder.CloseComponent();
+                    builder.OpenComponent<Jalronor.Sdk.Ui.Primitives.Actions.Help>(43);
+                    builder.AddComponentParameter(44, "Label", (string?)(Text["Dialog_Help"]));
+                    builder.AddComponentParameter(45, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, OnHelp));
+                    builder.CloseComponent();
                 }
-                __builder.OpenComponent<CascadingValue<OnTheHeader>>(46);
-                __builder.AddComponentParameter(47, "Value", OnTheHeader.Window);
-                __builder.AddComponentParameter(48, "IsFixed", true);
-                __builder.AddComponentParameter(49, "ChildContent", (RenderFragment)(__builder2 =>
+                builder.OpenComponent<CascadingValue<OnTheHeader>>(46);
+                builder.AddComponentParameter(47, "Value", OnTheHeader.Window);
+                builder.AddComponentParameter(48, "IsFixed", true);
+                builder.AddComponentParameter(49, "ChildContent", (RenderFragment)(content =>
                 {
-                    __builder2.AddContent(50, FooterStart);
+                    content.AddContent(50, FooterStart);
                 }));
-                __builder.CloseComponent();
-                __builder.CloseElement();
+                builder.CloseComponent();
+                builder.CloseElement();
             }
-            __builder.OpenElement(51, "div");
-            __builder.AddAttribute(52, "class", "dialog-footer-end");
+            builder.OpenElement(51, "div");
+            builder.AddAttribute(52, "class", "dialog-footer-end");
             if (Busy)
             {
-                __builder.OpenComponent<Jalronor.Sdk.Ui.Primitives.Feedback.Loader>(54);
-                __builder.CloseComponent();
+                builder.OpenComponent<Jalronor.Sdk.Ui.Primitives.Feedback.Loader>(54);
+                builder.CloseComponent();
             }
-            __builder.OpenComponent<CascadingValue<OnTheHeader>>(55);
-            __builder.AddComponentParameter(56, "Value", OnTheHeader.Window);
-            __builder.AddComponentParameter(57, "IsFixed", true);
-            __builder.AddComponentParameter(58, "ChildContent", (RenderFragment)(__builder2 =>
+            builder.OpenComponent<CascadingValue<OnTheHeader>>(55);
+            builder.AddComponentParameter(56, "Value", OnTheHeader.Window);
+            builder.AddComponentParameter(57, "IsFixed", true);
+            builder.AddComponentParameter(58, "ChildContent", (RenderFragment)(content =>
             {
-                __builder2.AddContent(59, Buttons);
+                content.AddContent(59, Buttons);
             }));
-            __builder.CloseComponent();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.CloseComponent();
+            builder.CloseElement();
+            builder.CloseElement();
         }
         if (Resizable)
         {
             var restoreSizeHint = Text["Dialog_RestoreSizeHint"].Value;
-            __builder.OpenElement(60, "span");
-            __builder.AddAttribute(61, "class", "dialog-grip dialog-grip-e");
-            __builder.AddAttribute(62, "data-edge", "e");
-            __builder.AddAttribute(63, "role", "separator");
-            __builder.AddAttribute(64, "aria-orientation", "vertical");
-            __builder.AddAttribute(65, "aria-controls", _id);
-            __builder.AddAttribute(66, "aria-label", Text["Dialog_ResizeWidth"]);
-            __builder.AddAttribute(67, "title", restoreSizeHint);
-            __builder.AddAttribute(68, "aria-description", restoreSizeHint);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(70, "\n            ");
-            __builder.OpenElement(71, "span");
-            __builder.AddAttribute(72, "class", "dialog-grip dialog-grip-s");
-            __builder.AddAttribute(73, "data-edge", "s");
-            __builder.AddAttribute(74, "role", "separator");
-            __builder.AddAttribute(75, "aria-orientation", "horizontal");
-            __builder.AddAttribute(76, "aria-controls", _id);
-            __builder.AddAttribute(77, "aria-label", Text["Dialog_ResizeHeight"]);
-            __builder.AddAttribute(78, "title", restoreSizeHint);
-            __builder.AddAttribute(79, "aria-description", restoreSizeHint);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(81, "\n            ");
-            __builder.OpenElement(82, "span");
-            __builder.AddAttribute(83, "class", "dialog-grip dialog-grip-se");
-            __builder.AddAttribute(84, "data-edge", "se");
-            __builder.AddAttribute(85, "role", "separator");
-            __builder.AddAttribute(86, "aria-controls", _id);
-            __builder.AddAttribute(87, "aria-label", Text["Dialog_Resize"]);
-            __builder.AddAttribute(88, "title", restoreSizeHint);
-            __builder.AddAttribute(89, "aria-description", restoreSizeHint);
-            __builder.CloseElement();
+            builder.OpenElement(60, "span");
+            builder.AddAttribute(61, "class", "dialog-grip dialog-grip-e");
+            builder.AddAttribute(62, "data-edge", "e");
+            builder.AddAttribute(63, "role", "separator");
+            builder.AddAttribute(64, "aria-orientation", "vertical");
+            builder.AddAttribute(65, "aria-controls", _id);
+            builder.AddAttribute(66, "aria-label", Text["Dialog_ResizeWidth"]);
+            builder.AddAttribute(67, "title", restoreSizeHint);
+            builder.AddAttribute(68, "aria-description", restoreSizeHint);
+            builder.CloseElement();
+            builder.AddMarkupContent(70, "\n            ");
+            builder.OpenElement(71, "span");
+            builder.AddAttribute(72, "class", "dialog-grip dialog-grip-s");
+            builder.AddAttribute(73, "data-edge", "s");
+            builder.AddAttribute(74, "role", "separator");
+            builder.AddAttribute(75, "aria-orientation", "horizontal");
+            builder.AddAttribute(76, "aria-controls", _id);
+            builder.AddAttribute(77, "aria-label", Text["Dialog_ResizeHeight"]);
+            builder.AddAttribute(78, "title", restoreSizeHint);
+            builder.AddAttribute(79, "aria-description", restoreSizeHint);
+            builder.CloseElement();
+            builder.AddMarkupContent(81, "\n            ");
+            builder.OpenElement(82, "span");
+            builder.AddAttribute(83, "class", "dialog-grip dialog-grip-se");
+            builder.AddAttribute(84, "data-edge", "se");
+            builder.AddAttribute(85, "role", "separator");
+            builder.AddAttribute(86, "aria-controls", _id);
+            builder.AddAttribute(87, "aria-label", Text["Dialog_Resize"]);
+            builder.AddAttribute(88, "title", restoreSizeHint);
+            builder.AddAttribute(89, "aria-description", restoreSizeHint);
+            builder.CloseElement();
         }
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 }

@@ -244,98 +244,98 @@ public sealed class HeaderTabs : ComponentBase, IAsyncDisposable
         await SelectAsync(chosen);
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Computed once per render so that every tab is compared against the same value and at
         // most one tab gets tabindex 0.
         _reachable = ReachableOf();
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "id", TheId);
-        __builder.AddAttribute(2, "class", "header-tabs");
-        __builder.AddAttribute(3, "role", "tablist");
-        __builder.AddAttribute(4, "aria-label", Label);
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "id", TheId);
+        builder.AddAttribute(2, "class", "header-tabs");
+        builder.AddAttribute(3, "role", "tablist");
+        builder.AddAttribute(4, "aria-label", Label);
         // Moving between tabs clears the focused key here, and the new tab's onfocus sets it
         // again. Leaving the strip leaves it cleared, so tab order falls back to the selected tab.
-        __builder.AddAttribute(5, "onfocusout", EventCallback.Factory.Create<FocusEventArgs>(this, ForgetTheFocus));
-        __builder.AddElementReferenceCapture(7, reference => _list = reference);
+        builder.AddAttribute(5, "onfocusout", EventCallback.Factory.Create<FocusEventArgs>(this, ForgetTheFocus));
+        builder.AddElementReferenceCapture(7, reference => _list = reference);
         foreach (var tab in Tabs)
         {
             if (tab.Title is string title)
             {
-                __builder.OpenComponent<Tooltip>(8);
-                __builder.AddComponentParameter(9, "Text", title);
-                __builder.AddAttribute(10, "ChildContent", (RenderFragment<TooltipTarget>)(target => __builder2 =>
+                builder.OpenComponent<Tooltip>(8);
+                builder.AddComponentParameter(9, "Text", title);
+                builder.AddAttribute(10, "ChildContent", (RenderFragment<TooltipTarget>)(target => content =>
                 {
-                    __builder2.AddContent(11, HeaderTab(tab, target.DescribedBy));
+                    content.AddContent(11, HeaderTab(tab, target.DescribedBy));
                 }));
-                __builder.SetKey(tab.Key);
-                __builder.CloseComponent();
+                builder.SetKey(tab.Key);
+                builder.CloseComponent();
             }
             else
             {
-                __builder.AddContent(12, HeaderTab(tab, null));
+                builder.AddContent(12, HeaderTab(tab, null));
             }
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
-    RenderFragment HeaderTab(HeaderTabItem tab, string describedBy) => __builder2 =>
+    RenderFragment HeaderTab(HeaderTabItem tab, string describedBy) => builder =>
     {
-        __builder2.OpenElement(13, "div");
+        builder.OpenElement(13, "div");
         // Placed first so that the same-named attributes set below take precedence over entries in
         // Attributes.
-        __builder2.AddMultipleAttributes(14, tab.Attributes);
-        __builder2.AddAttribute(15, "id", IdOf(tab.Key));
-        __builder2.AddAttribute(16, "class", tab.Key == Selected ? "header-tab header-tab-selected" : "header-tab");
-        __builder2.AddAttribute(17, "role", "tab");
-        __builder2.AddAttribute(18, "data-key", tab.Key);
-        __builder2.AddAttribute(19, "tabindex", tab.Key == _reachable ? "0" : "-1");
-        __builder2.AddAttribute(20, "aria-selected", tab.Key == Selected ? "true" : "false");
-        __builder2.AddAttribute(21, "aria-controls", tab.Controls);
+        builder.AddMultipleAttributes(14, tab.Attributes);
+        builder.AddAttribute(15, "id", IdOf(tab.Key));
+        builder.AddAttribute(16, "class", tab.Key == Selected ? "header-tab header-tab-selected" : "header-tab");
+        builder.AddAttribute(17, "role", "tab");
+        builder.AddAttribute(18, "data-key", tab.Key);
+        builder.AddAttribute(19, "tabindex", tab.Key == _reachable ? "0" : "-1");
+        builder.AddAttribute(20, "aria-selected", tab.Key == Selected ? "true" : "false");
+        builder.AddAttribute(21, "aria-controls", tab.Controls);
         // The tab's own name, not the whole strip.
-        __builder2.AddAttribute(22, "aria-labelledby", NameOf(tab.Key));
-        __builder2.AddAttribute(23, "aria-describedby", describedBy);
-        __builder2.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectAsync(tab.Key)));
-        __builder2.AddAttribute(25, "onfocus", EventCallback.Factory.Create<FocusEventArgs>(this, () => { _focused = tab.Key; }));
-        __builder2.AddAttribute(26, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, pressed => PressAsync(tab, pressed)));
+        builder.AddAttribute(22, "aria-labelledby", NameOf(tab.Key));
+        builder.AddAttribute(23, "aria-describedby", describedBy);
+        builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectAsync(tab.Key)));
+        builder.AddAttribute(25, "onfocus", EventCallback.Factory.Create<FocusEventArgs>(this, () => { _focused = tab.Key; }));
+        builder.AddAttribute(26, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, pressed => PressAsync(tab, pressed)));
 
         // Keys each tab to its Key, so reordering or inserting tabs keeps elements matched to the
         // same tab.
-        __builder2.SetKey(tab.Key);
-        __builder2.OpenElement(28, "span");
-        __builder2.AddAttribute(29, "id", NameOf(tab.Key));
-        __builder2.AddAttribute(30, "class", "header-tab-name");
-        __builder2.OpenElement(32, "span");
-        __builder2.AddAttribute(33, "class", "header-tab-label");
-        __builder2.AddContent(35, tab.Label);
-        __builder2.CloseElement();
+        builder.SetKey(tab.Key);
+        builder.OpenElement(28, "span");
+        builder.AddAttribute(29, "id", NameOf(tab.Key));
+        builder.AddAttribute(30, "class", "header-tab-name");
+        builder.OpenElement(32, "span");
+        builder.AddAttribute(33, "class", "header-tab-label");
+        builder.AddContent(35, tab.Label);
+        builder.CloseElement();
         if (tab.Count is int items)
         {
             // The hidden comma makes a screen reader pause between the label and the count.
-            __builder2.AddMarkupContent(36, "<span class=\"visually-hidden\">,</span> ");
-            __builder2.OpenElement(37, "span");
-            __builder2.AddAttribute(38, "class", "header-tab-count");
+            builder.AddMarkupContent(36, "<span class=\"visually-hidden\">,</span> ");
+            builder.OpenElement(37, "span");
+            builder.AddAttribute(38, "class", "header-tab-count");
             // Grouped in the current culture; for example, 12345 shows as "12,345" under en-US.
-            __builder2.AddContent(40, items.ToString("N0", CultureInfo.CurrentCulture));
-            __builder2.CloseElement();
+            builder.AddContent(40, items.ToString("N0", CultureInfo.CurrentCulture));
+            builder.CloseElement();
         }
         if (tab.Invalid)
         {
-            __builder2.OpenElement(41, "span");
-            __builder2.AddAttribute(42, "class", "header-tab-error");
-            __builder2.AddAttribute(43, "role", "img");
-            __builder2.AddAttribute(44, "aria-label", Text["HeaderTabs_Invalid"]);
-            __builder2.CloseElement();
+            builder.OpenElement(41, "span");
+            builder.AddAttribute(42, "class", "header-tab-error");
+            builder.AddAttribute(43, "role", "img");
+            builder.AddAttribute(44, "aria-label", Text["HeaderTabs_Invalid"]);
+            builder.CloseElement();
         }
 
-        __builder2.CloseElement();
+        builder.CloseElement();
         if (OnClose.HasDelegate)
         {
-            __builder2.OpenComponent<TabClose>(46);
-            __builder2.AddComponentParameter(47, "Label", (string)Text["HeaderTabs_Close"]);
-            __builder2.AddComponentParameter(48, "OnClose", EventCallback.Factory.Create(this, () => OnClose.InvokeAsync(tab.Key)));
-            __builder2.CloseComponent();
+            builder.OpenComponent<TabClose>(46);
+            builder.AddComponentParameter(47, "Label", (string)Text["HeaderTabs_Close"]);
+            builder.AddComponentParameter(48, "OnClose", EventCallback.Factory.Create(this, () => OnClose.InvokeAsync(tab.Key)));
+            builder.CloseComponent();
         }
-        __builder2.CloseElement();
+        builder.CloseElement();
     };
 }
