@@ -163,37 +163,37 @@ public sealed class HeaderChoice : ComponentBase
 
     private void Close() => _open = false;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<HeaderDropdown>(0);
-        __builder.AddComponentParameter(1, "Id", _id);
-        __builder.AddComponentParameter(2, "Label", Label);
-        __builder.AddComponentParameter(3, "Icon", Icon);
-        __builder.AddComponentParameter(4, "Expanded", _open);
-        __builder.AddComponentParameter(5, "OnClick", EventCallback.Factory.Create(this, Toggle));
+        builder.OpenComponent<HeaderDropdown>(0);
+        builder.AddComponentParameter(1, "Id", _id);
+        builder.AddComponentParameter(2, "Label", Label);
+        builder.AddComponentParameter(3, "Icon", Icon);
+        builder.AddComponentParameter(4, "Expanded", _open);
+        builder.AddComponentParameter(5, "OnClick", EventCallback.Factory.Create(this, Toggle));
         // The popup only renders once the mark has been clicked. That is after the first render,
         // and so after this capture has run.
-        __builder.AddComponentReferenceCapture(6, __value => { _dropdown = (HeaderDropdown)__value; });
-        __builder.CloseComponent();
+        builder.AddComponentReferenceCapture(6, value => { _dropdown = (HeaderDropdown)value; });
+        builder.CloseComponent();
         // The popup is in the tree only while open. Closing removes it, so Blazor disposes it, and
         // a reopened popup starts with an empty searchbox.
         if (_open)
         {
-            __builder.OpenComponent<HeaderChoicePopup>(7);
-            __builder.AddComponentParameter(8, "Title", Title);
-            __builder.AddComponentParameter(9, "Options", Options);
-            __builder.AddComponentParameter(10, "Selected", Selected);
-            __builder.AddComponentParameter(11, "SelectedChanged", EventCallback.Factory.Create<string?>(this, SelectedChanged));
-            __builder.AddComponentParameter(12, "NoneLabel", NoneLabel);
-            __builder.AddComponentParameter(13, "Partial", Partial);
-            __builder.AddComponentParameter(14, "PartialHint", PartialHint);
-            __builder.AddComponentParameter(15, "ManageLabel", ManageLabel);
-            __builder.AddComponentParameter(16, "OnManage", EventCallback.Factory.Create(this, OnManage));
-            __builder.AddComponentParameter(17, "Search", Search);
-            __builder.AddComponentParameter(18, "Origin", PopupOrigin.Beside(_id));
-            __builder.AddComponentParameter(19, "Trigger", _dropdown?.Element);
-            __builder.AddComponentParameter(20, "OnClose", EventCallback.Factory.Create(this, Close));
-            __builder.CloseComponent();
+            builder.OpenComponent<HeaderChoicePopup>(7);
+            builder.AddComponentParameter(8, "Title", Title);
+            builder.AddComponentParameter(9, "Options", Options);
+            builder.AddComponentParameter(10, "Selected", Selected);
+            builder.AddComponentParameter(11, "SelectedChanged", EventCallback.Factory.Create<string?>(this, SelectedChanged));
+            builder.AddComponentParameter(12, "NoneLabel", NoneLabel);
+            builder.AddComponentParameter(13, "Partial", Partial);
+            builder.AddComponentParameter(14, "PartialHint", PartialHint);
+            builder.AddComponentParameter(15, "ManageLabel", ManageLabel);
+            builder.AddComponentParameter(16, "OnManage", EventCallback.Factory.Create(this, OnManage));
+            builder.AddComponentParameter(17, "Search", Search);
+            builder.AddComponentParameter(18, "Origin", PopupOrigin.Beside(_id));
+            builder.AddComponentParameter(19, "Trigger", _dropdown?.Element);
+            builder.AddComponentParameter(20, "OnClose", EventCallback.Factory.Create(this, Close));
+            builder.CloseComponent();
         }
     }
 }

@@ -325,20 +325,20 @@ public sealed class HeaderChoicePopup : ComponentBase, IDisposable
         };
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<Popup>(0);
-        __builder.AddComponentParameter(1, "Cells", _cells);
-        __builder.AddComponentParameter(2, "Label", Title);
-        __builder.AddComponentParameter(3, "Role", PopupRole.Listbox);
-        __builder.AddComponentParameter(4, "Width", "var(--space-popup-projects-width)");
-        __builder.AddComponentParameter(5, "Origin", Origin);
-        __builder.AddComponentParameter(6, "Trigger", Trigger);
-        __builder.AddComponentParameter(7, "Search", _search);
-        __builder.AddComponentParameter(8, "Busy", _searching);
-        __builder.AddComponentParameter(9, "SearchChanged", EventCallback.Factory.Create<string>(this, Find));
-        __builder.AddComponentParameter(10, "OnChoose", EventCallback.Factory.Create<string>(this, ChooseAsync));
-        __builder.AddComponentParameter(11, "OnClose", EventCallback.Factory.Create(this, OnClose));
-        __builder.CloseComponent();
+        builder.OpenComponent<Popup>(0);
+        builder.AddComponentParameter(1, "Cells", _cells);
+        builder.AddComponentParameter(2, "Label", Title);
+        builder.AddComponentParameter(3, "Role", PopupRole.Listbox);
+        builder.AddComponentParameter(4, "Width", "var(--space-popup-projects-width)");
+        builder.AddComponentParameter(5, "Origin", Origin);
+        builder.AddComponentParameter(6, "Trigger", Trigger);
+        builder.AddComponentParameter(7, "Search", _search);
+        builder.AddComponentParameter(8, "Busy", _searching);
+        builder.AddComponentParameter(9, "SearchChanged", EventCallback.Factory.Create<string>(this, Find));
+        builder.AddComponentParameter(10, "OnChoose", EventCallback.Factory.Create<string>(this, ChooseAsync));
+        builder.AddComponentParameter(11, "OnClose", EventCallback.Factory.Create(this, OnClose));
+        builder.CloseComponent();
     }
 }

@@ -149,94 +149,94 @@ public sealed class ToolWindow : ComponentBase, IHandleEvent
         ? OnEscape.InvokeAsync() : Task.CompletedTask;
 
     /// <inheritdoc/>
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "section");
-        __builder.AddAttribute(1, "id", Id);
+        builder.OpenElement(0, "section");
+        builder.AddAttribute(1, "id", Id);
         // The trailing null concatenates as an empty string, so a window that is not maximised
         // carries a trailing space in its class rather than a stray word.
-        __builder.AddAttribute(2, "class", "tool-window " + PlacementClass + " " + (Maximized ? "tool-window-maximized" : null));
+        builder.AddAttribute(2, "class", "tool-window " + PlacementClass + " " + (Maximized ? "tool-window-maximized" : null));
         // A null style leaves the attribute off entirely, so the stylesheet's own default size
         // applies while Size is unset.
-        __builder.AddAttribute(3, "style", SizeStyle);
-        __builder.AddAttribute(4, "aria-label", Title);
+        builder.AddAttribute(3, "style", SizeStyle);
+        builder.AddAttribute(4, "aria-label", Title);
         // A false boolean attribute is omitted from the element, so only a closed window carries
         // hidden.
-        __builder.AddAttribute(5, "hidden", Hidden);
-        __builder.AddAttribute(6, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, PressAsync));
-        __builder.OpenElement(8, "header");
-        __builder.AddAttribute(9, "class", "tool-window-header");
+        builder.AddAttribute(5, "hidden", Hidden);
+        builder.AddAttribute(6, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, PressAsync));
+        builder.OpenElement(8, "header");
+        builder.AddAttribute(9, "class", "tool-window-header");
         // Bound for every window; an unset callback invokes nothing, so double-clicks are harmless
         // without a host handler.
-        __builder.AddAttribute(10, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnHeaderDoubleClick));
-        __builder.OpenElement(12, "div");
-        __builder.AddAttribute(13, "class", "tool-window-heading");
+        builder.AddAttribute(10, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnHeaderDoubleClick));
+        builder.OpenElement(12, "div");
+        builder.AddAttribute(13, "class", "tool-window-heading");
         // The h2 title is dropped only when both TitleHidden is set and tabs exist; with no tabs
         // the title always shows, so the window is never left without a visible name.
         if (!TitleHidden || Tabs is null)
         {
-            __builder.OpenElement(15, "h2");
-            __builder.AddAttribute(16, "class", "tool-window-title");
-            __builder.AddContent(18, Title);
-            __builder.CloseElement();
+            builder.OpenElement(15, "h2");
+            builder.AddAttribute(16, "class", "tool-window-title");
+            builder.AddContent(18, Title);
+            builder.CloseElement();
         }
-        __builder.AddContent(19, Tabs);
-        __builder.CloseElement();
+        builder.AddContent(19, Tabs);
+        builder.CloseElement();
         // The actions container renders only when it would hold something, so a window with no
         // actions, options or hide handler sheds the empty box.
         if (Actions is not null || OnOptions.HasDelegate || OnHide.HasDelegate)
         {
-            __builder.OpenElement(20, "div");
-            __builder.AddAttribute(21, "class", "tool-window-actions");
+            builder.OpenElement(20, "div");
+            builder.AddAttribute(21, "class", "tool-window-actions");
             // Stops a double-click on an action from bubbling to the header, which would otherwise
             // also fire OnHeaderDoubleClick.
-            __builder.AddEventStopPropagationAttribute(22, "ondblclick", true);
-            __builder.AddContent(24, Actions);
+            builder.AddEventStopPropagationAttribute(22, "ondblclick", true);
+            builder.AddContent(24, Actions);
             if (OnOptions.HasDelegate)
             {
-                __builder.OpenElement(25, "span");
+                builder.OpenElement(25, "span");
                 // The span takes OptionsIdOf(Id) so a surface opened from the button can find it
                 // by that id; with no Id the attribute is null and omitted.
-                __builder.AddAttribute(26, "id", OptionsId);
-                __builder.AddAttribute(27, "class", "tool-window-options");
-                __builder.OpenComponent<ToolbarButton>(29);
-                __builder.AddComponentParameter(30, nameof(ToolbarButton.Icon), "general/moreVertical");
-                __builder.AddComponentParameter(31, nameof(ToolbarButton.Label), Text["ToolWindow_Options"].Value);
-                __builder.AddComponentParameter(32, nameof(ToolbarButton.TooltipPlacement), TooltipPlacement.BelowEnd);
-                __builder.AddComponentParameter(33, nameof(ToolbarButton.OnClick), EventCallback.Factory.Create(this, OnOptions));
+                builder.AddAttribute(26, "id", OptionsId);
+                builder.AddAttribute(27, "class", "tool-window-options");
+                builder.OpenComponent<ToolbarButton>(29);
+                builder.AddComponentParameter(30, nameof(ToolbarButton.Icon), "general/moreVertical");
+                builder.AddComponentParameter(31, nameof(ToolbarButton.Label), Text["ToolWindow_Options"].Value);
+                builder.AddComponentParameter(32, nameof(ToolbarButton.TooltipPlacement), TooltipPlacement.BelowEnd);
+                builder.AddComponentParameter(33, nameof(ToolbarButton.OnClick), EventCallback.Factory.Create(this, OnOptions));
                 // Reassigned on each render of the button, so the reference follows the live
                 // component.
-                __builder.AddComponentReferenceCapture(34, (__value) => { _options = (ToolbarButton)__value; });
-                __builder.CloseComponent();
-                __builder.CloseElement();
+                builder.AddComponentReferenceCapture(34, (value) => { _options = (ToolbarButton)value; });
+                builder.CloseComponent();
+                builder.CloseElement();
             }
             if (OnHide.HasDelegate)
             {
-                __builder.OpenComponent<ToolbarButton>(35);
-                __builder.AddComponentParameter(36, nameof(ToolbarButton.Icon), "general/hide");
-                __builder.AddComponentParameter(37, nameof(ToolbarButton.Label), Text["ToolWindow_Hide"].Value);
-                __builder.AddComponentParameter(38, nameof(ToolbarButton.TooltipPlacement), TooltipPlacement.BelowEnd);
-                __builder.AddComponentParameter(39, nameof(ToolbarButton.OnClick), EventCallback.Factory.Create(this, OnHide));
-                __builder.CloseComponent();
+                builder.OpenComponent<ToolbarButton>(35);
+                builder.AddComponentParameter(36, nameof(ToolbarButton.Icon), "general/hide");
+                builder.AddComponentParameter(37, nameof(ToolbarButton.Label), Text["ToolWindow_Hide"].Value);
+                builder.AddComponentParameter(38, nameof(ToolbarButton.TooltipPlacement), TooltipPlacement.BelowEnd);
+                builder.AddComponentParameter(39, nameof(ToolbarButton.OnClick), EventCallback.Factory.Create(this, OnHide));
+                builder.CloseComponent();
             }
-            __builder.CloseElement();
+            builder.CloseElement();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
         // With no toolbar fragment the whole row is skipped, leaving no empty strip between header
         // and content.
         if (Toolbar is not null)
         {
-            __builder.OpenElement(40, "div");
-            __builder.AddAttribute(41, "class", "tool-window-toolbar");
-            __builder.AddContent(43, Toolbar);
-            __builder.CloseElement();
+            builder.OpenElement(40, "div");
+            builder.AddAttribute(41, "class", "tool-window-toolbar");
+            builder.AddContent(43, Toolbar);
+            builder.CloseElement();
         }
-        __builder.OpenElement(44, "div");
+        builder.OpenElement(44, "div");
         // Same trailing-space pattern as the section class; the own-scroll class is added only
         // when ScrollsItself is set.
-        __builder.AddAttribute(45, "class", "tool-window-content " + (ScrollsItself ? "tool-window-content-own-scroll" : null));
-        __builder.AddContent(47, ChildContent);
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.AddAttribute(45, "class", "tool-window-content " + (ScrollsItself ? "tool-window-content-own-scroll" : null));
+        builder.AddContent(47, ChildContent);
+        builder.CloseElement();
+        builder.CloseElement();
     }
 }

@@ -54,7 +54,7 @@ public sealed class ToolWindowStack<TItem> : ComponentBase
     });
 
     /// <inheritdoc/>
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Shares and Limits are indexed by item position, so both must hold at least as many
         // entries as Items, or indexing throws.
@@ -66,26 +66,26 @@ public sealed class ToolWindowStack<TItem> : ComponentBase
             var item = Items[index];
             // Sequence numbers repeat each iteration; the renderer diffs these siblings by
             // position, so reordering items rerenders rather than moves them.
-            __builder.AddContent(0, ChildContent(item));
+            builder.AddContent(0, ChildContent(item));
             // N items yield N-1 splitters; an empty or single-item list renders none.
             if (index < Items.Count - 1)
             {
                 var next = Items[index + 1];
-                __builder.OpenComponent<Splitter>(1);
-                __builder.AddComponentParameter(2, nameof(Splitter.Orientation), Orientation);
-                __builder.AddComponentParameter(3, nameof(Splitter.Side), SplitterSide.Before);
-                __builder.AddComponentParameter(4, nameof(Splitter.Hidden), Hidden);
+                builder.OpenComponent<Splitter>(1);
+                builder.AddComponentParameter(2, nameof(Splitter.Orientation), Orientation);
+                builder.AddComponentParameter(3, nameof(Splitter.Side), SplitterSide.Before);
+                builder.AddComponentParameter(4, nameof(Splitter.Hidden), Hidden);
                 // The splitter shows and drags the width of the item before it; Limits[index]
                 // bounds that same item.
-                __builder.AddComponentParameter(5, nameof(Splitter.Size), Shares[index]);
-                __builder.AddComponentParameter(6, nameof(Splitter.Limits), Limits[index]);
-                __builder.AddComponentParameter(7, nameof(Splitter.Controls), IdOf(item));
-                __builder.AddComponentParameter(8, nameof(Splitter.Variable), Variable);
-                __builder.AddComponentParameter(9, nameof(Splitter.Label), LabelOf(item, next));
-                __builder.AddComponentParameter(10, nameof(Splitter.OnResize), EventCallback.Factory.Create<int>(this,
+                builder.AddComponentParameter(5, nameof(Splitter.Size), Shares[index]);
+                builder.AddComponentParameter(6, nameof(Splitter.Limits), Limits[index]);
+                builder.AddComponentParameter(7, nameof(Splitter.Controls), IdOf(item));
+                builder.AddComponentParameter(8, nameof(Splitter.Variable), Variable);
+                builder.AddComponentParameter(9, nameof(Splitter.Label), LabelOf(item, next));
+                builder.AddComponentParameter(10, nameof(Splitter.OnResize), EventCallback.Factory.Create<int>(this,
                     size => ResizedAsync(index, size)));
-                __builder.AddComponentParameter(11, nameof(Splitter.OnAreaResize), OnAreaResize);
-                __builder.CloseComponent();
+                builder.AddComponentParameter(11, nameof(Splitter.OnAreaResize), OnAreaResize);
+                builder.CloseComponent();
             }
         }
     }

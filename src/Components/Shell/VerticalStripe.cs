@@ -56,29 +56,29 @@ public sealed class VerticalStripe : ComponentBase, IAsyncDisposable
         (_focus ??= new RovingFocus(Script)).RoveAsync(_row, "vertical");
 
     /// <inheritdoc/>
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
+        builder.OpenElement(0, "div");
         // Right adds its modifier class; Left, the default, leaves the base class with a trailing
         // space.
-        __builder.AddAttribute(1, "class", "vertical-stripe " + (Side == StripeSide.Right ? "vertical-stripe-right" : null));
-        __builder.AddAttribute(2, "role", "toolbar");
-        __builder.AddAttribute(3, "aria-orientation", "vertical");
-        __builder.AddAttribute(4, "aria-label", Label);
+        builder.AddAttribute(1, "class", "vertical-stripe " + (Side == StripeSide.Right ? "vertical-stripe-right" : null));
+        builder.AddAttribute(2, "role", "toolbar");
+        builder.AddAttribute(3, "aria-orientation", "vertical");
+        builder.AddAttribute(4, "aria-label", Label);
         // The reference is the outer toolbar, so roving covers both the top buttons and the Bottom
         // content.
-        __builder.AddElementReferenceCapture(6, (__value) => { _row = __value; });
-        __builder.OpenElement(7, "div");
-        __builder.AddAttribute(8, "class", "vertical-stripe-top");
-        __builder.AddContent(10, ChildContent);
-        __builder.CloseElement();
+        builder.AddElementReferenceCapture(6, (value) => { _row = value; });
+        builder.OpenElement(7, "div");
+        builder.AddAttribute(8, "class", "vertical-stripe-top");
+        builder.AddContent(10, ChildContent);
+        builder.CloseElement();
         if (Bottom is not null)
         {
-            __builder.OpenElement(11, "div");
-            __builder.AddAttribute(12, "class", "vertical-stripe-bottom");
-            __builder.AddContent(14, Bottom);
-            __builder.CloseElement();
+            builder.OpenElement(11, "div");
+            builder.AddAttribute(12, "class", "vertical-stripe-bottom");
+            builder.AddContent(14, Bottom);
+            builder.CloseElement();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 }
